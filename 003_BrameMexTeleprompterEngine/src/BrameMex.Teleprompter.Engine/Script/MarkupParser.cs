@@ -367,8 +367,7 @@ public static partial class MarkupParser
         {
             var i = into.Count - 1;
             var w = into[i];
-            w.EndsSentence = true;
-            into[i] = w;
+            into[i] = w with { EndsSentence = true };
         }
         return count;
     }

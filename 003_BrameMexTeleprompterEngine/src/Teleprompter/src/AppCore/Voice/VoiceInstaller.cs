@@ -1,5 +1,6 @@
 using BrameMex.AppKit;
 using BrameMex.AppKit.Downloads;
+using System.IO.Compression;
 
 namespace BrameMex.Teleprompter.Engine.Voice;
 

@@ -30,11 +30,17 @@ internal static partial class VoskNative
     [LibraryImport(Lib, EntryPoint = "vosk_set_log_level")]
     public static partial void SetLogLevel(int level);
 
+    [LibraryImport(Lib, EntryPoint = "vosk_model_new", StringMarshalling = StringMarshalling.Utf8)]
+    public static partial IntPtr ModelNew(string path);
+
     [LibraryImport(Lib, EntryPoint = "vosk_model_free")]
     public static partial void ModelFree(IntPtr model);
 
     [LibraryImport(Lib, EntryPoint = "vosk_recognizer_new")]
     public static partial IntPtr RecognizerNew(IntPtr model, float sampleRate);
+
+    [LibraryImport(Lib, EntryPoint = "vosk_recognizer_new_grm", StringMarshalling = StringMarshalling.Utf8)]
+    public static partial IntPtr RecognizerNewGrammar(IntPtr model, float sampleRate, string grammar);
 
     [LibraryImport(Lib, EntryPoint = "vosk_recognizer_set_words")]
     public static partial void SetWords(IntPtr recognizer, int words);

@@ -1,0 +1,69 @@
+using BrameMex.AppKit.Setup;
+using BrameMex.AppKit.Updates;
+
+namespace BrameMex.AppKit.Tests;
+
+public class UpdaterTests
+{
+    // as a program does at its start, before it makes an updater
+    static UpdaterTests() => Velopack.VelopackApp.Build().Run();
+
+    [Fact]
+    public void FeedVariableBeatsConfiguredWhichBeatsBuiltIn()
+    {
+        Environment.SetEnvironmentVariable(AppUpdater.FeedVariable, null);
+        Assert.Equal("built-in", AppUpdater.FeedFor("  ", "built-in"));
+        Assert.Equal("/configured", AppUpdater.FeedFor(" /configured ", "built-in"));
+        Environment.SetEnvironmentVariable(AppUpdater.FeedVariable, "/from-variable");
+        try
+        {
+            Assert.Equal("/from-variable", AppUpdater.FeedFor("/configured", "built-in"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable(AppUpdater.FeedVariable, null);
+        }
+    }
+
+    [Fact]
+    public void HostInstallNamesTheInstallationACopyRunsInside()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        var host = Path.Combine(root, "HostApp");
+        var app = Directory.CreateDirectory(Path.Combine(host, "current", "tools", "Example")).FullName;
+        File.WriteAllText(Path.Combine(host, "Update.exe"), "");
+
+        // no manifest: the folder holding Update.exe
+        Assert.Equal("HostApp", AppUpdater.HostInstall(app));
+        File.WriteAllText(Path.Combine(host, "current", "sq.version"), "<package><id>host.app</id></package>");
+        Assert.Equal("host.app", AppUpdater.HostInstall(app));
+        File.WriteAllText(Path.Combine(host, "current", "sq.version"), "<package><id>host.app</id><title>Host &amp; Co</title></package>");
+        Assert.Equal("Host & Co", AppUpdater.HostInstall(app + "/"));
+
+        // an app whose own folder is current updates itself; a folder outside any installation belongs to none
+        Assert.Null(AppUpdater.HostInstall(Path.Combine(host, "current")));
+        Assert.Null(AppUpdater.HostInstall(root));
+    }
+
+    [Fact]
+    public void LineSaysWhatACopyThatIsNotInstalledCanDo()
+    {
+        var none = new AppUpdater("", _ => { });
+        Assert.Equal(UpdateState.NoFeed, none.State);
+        var line = none.Line("Prompter", "1.2.0", checkAtStart: true);
+        Assert.Equal((SetupStatus.Off, "Prompter 1.2.0"), (line.Status, line.Title));
+        Assert.StartsWith("No update feed is set", line.Detail);
+
+        var log = new List<string>();
+        var plain = new AppUpdater(Path.GetTempPath(), log.Add);
+        Assert.Equal(UpdateState.NotInstalled, plain.State);
+        Assert.False(plain.IsInstalled);
+        Assert.Equal(UpdateState.NotInstalled, plain.CheckAndDownload(CancellationToken.None).Result);
+        Assert.False(plain.ApplyOnExit(restart: false));
+        line = plain.Line("Prompter", "1.2.0", checkAtStart: true);
+        Assert.Equal("Prompter 1.2.0 is not installed by its installer", line.Title);
+        Assert.Contains($"The installer from {Path.GetTempPath()}", line.Detail);
+        Assert.Null(line.Fix);
+        Assert.Contains("NotInstalled", plain.Describe().ToString());
+    }
+}
