@@ -15,6 +15,8 @@ public static partial class HtmlImporter
     [GeneratedRegex(@"\s+")]
     private static partial Regex Spaces();
 
+    static HtmlImporter() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
     private static readonly HashSet<string> BlockNames = new(StringComparer.OrdinalIgnoreCase)
     {
         "p", "div", "h1", "h2", "h3", "h4", "h5", "h6", "ul", "ol", "li", "table", "tr", "td", "th", "thead", "tbody", "tfoot",
@@ -32,7 +34,6 @@ public static partial class HtmlImporter
             {
                 try
                 {
-                    ImportHelpers.CodePage(1252);
                     return Encoding.GetEncoding(m.Groups[1].Value).GetString(bytes);
                 }
                 catch (ArgumentException)
