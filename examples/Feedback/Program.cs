@@ -14,7 +14,11 @@ AppBuilder.Configure<ExampleApp>().UsePlatformDetect().StartWithClassicDesktopLi
 
 sealed class ExampleApp : Application
 {
-    public override void Initialize() => Styles.Add(new FluentTheme());
+    public override void Initialize()
+    {
+        Styles.Add(new FluentTheme());
+        RequestedThemeVariant = Avalonia.Styling.ThemeVariant.Dark;
+    }
 
     public override void OnFrameworkInitializationCompleted()
     {

@@ -164,7 +164,7 @@ public sealed class FeedbackClient
         }
         catch (Exception e) when (e is HttpRequestException || (e is TaskCanceledException && !ct.IsCancellationRequested))
         {
-            throw new FeedbackException("unreachable", $"{Server.Host} could not be reached: {e.Message}", e);
+            throw new FeedbackException("unreachable", $"{Server.Host} could not be reached: {e.Message.TrimEnd('.')}.", e);
         }
         using (response)
         {
