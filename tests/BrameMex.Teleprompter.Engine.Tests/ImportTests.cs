@@ -86,11 +86,13 @@ public class ImportTests
             ("content.xml", $"""
                 <office:document-content {OdfNs}><office:automatic-styles>
                 <style:style style:name="T1" style:family="text"><style:text-properties fo:font-style="italic"/></style:style>
+                <style:style style:name="T2" style:family="text"><style:text-properties fo:font-weight="bold"/></style:style>
                 <style:style style:name="P1" style:family="paragraph"><style:paragraph-properties fo:break-before="page"/></style:style>
+                <style:style style:name="Heading_20_2" style:display-name="Heading 2" style:family="paragraph"/>
                 <text:list-style style:name="L1"><text:list-level-style-number text:level="1" style:num-format="1"/></text:list-style>
                 </office:automatic-styles><office:body><office:text>
-                <text:h text:outline-level="2">Chapter one</text:h>
-                <text:p>It was <text:span text:style-name="T1">very</text:span> late.<text:note><text:note-body><text:p>True story</text:p></text:note-body></text:note><office:annotation><dc:creator>Ann</dc:creator><text:p>Check this</text:p></office:annotation></text:p>
+                <text:p text:style-name="Heading_20_2">Chapter one</text:p>
+                <text:p>It was <text:span text:style-name="T1">very</text:span> <text:span text:style-name="T2">late</text:span>.<text:note><text:note-body><text:p>True story</text:p></text:note-body></text:note><office:annotation><dc:creator>Ann</dc:creator><text:p>Check this</text:p></office:annotation></text:p>
                 <text:list text:style-name="L1"><text:list-item><text:p>One</text:p></text:list-item><text:list-item><text:p>Two</text:p></text:list-item></text:list>
                 <text:p text:style-name="P1">After<text:line-break/>the break</text:p>
                 <text:p><draw:frame><draw:image/></draw:frame></text:p>
@@ -103,7 +105,7 @@ public class ImportTests
         Assert.Equal("""
             ## Chapter one
 
-            It was *very* late. {{True story}} {{Check this}}
+            It was *very* **late**. {{True story}} {{Check this}}
 
             1. One
 

@@ -64,7 +64,7 @@ internal static class ImportHelpers
         try
         {
             using var stream = entry.Open();
-            return XDocument.Load(stream);
+            return XDocument.Load(stream, LoadOptions.PreserveWhitespace);
         }
         catch (Exception ex) when (ex is XmlException or InvalidDataException)
         {

@@ -49,7 +49,7 @@ namespace BrameMex.Teleprompter.Engine.Import
                         (string?)s.Attribute(Style + "parent-style-name"),
                         ParseText(s.Element(Style + "text-properties")),
                         (string?)s.Element(Style + "paragraph-properties")?.Attribute(Fo + "break-before") == "page",
-                        int.TryParse((string?)s.Attribute(Style + "default-outline-level"), out var level) ? level : 0,
+                        int.TryParse((string?)s.Attribute(Style + "default-outline-level"), out var level) ? level : HeadingLevel(s),
                         (string?)s.Attribute(Style + "list-style-name"));
                 }
                 foreach (var l in root?.Descendants(Text + "list-style") ?? [])
@@ -58,6 +58,15 @@ namespace BrameMex.Teleprompter.Engine.Import
             var defaults = styles?.Root?.Descendants(Style + "default-style")
                 .FirstOrDefault(d => (string?)d.Attribute(Style + "family") == "paragraph");
             _defaultColor = ParseText(defaults?.Element(Style + "text-properties")).Color;
+        }
+
+        /// <summary>A heading level from a style's name, as Word's are read: "Heading 2" is 2, "Title" is 1, anything else 0.</summary>
+        private static int HeadingLevel(XElement style)
+        {
+            var name = (string?)style.Attribute(Style + "display-name") ?? (string?)style.Attribute(Style + "name") ?? "";
+            var m = Regex.Match(name.Replace("_20_", " "), @"^heading\s*([1-9])$", RegexOptions.IgnoreCase);
+            return m.Success ? Math.Min(int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), 6)
+                : name.Equals("Title", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
         }
 
         /// <summary>content.xml.</summary>
