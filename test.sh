@@ -20,4 +20,13 @@ pulseaudio --check 2>/dev/null || pulseaudio --start --exit-idle-time=-1 2>/dev/
 pactl list short sinks | grep -q teleprompter || pactl load-module module-null-sink sink_name=teleprompter >/dev/null
 pactl set-default-sink teleprompter
 
-dotnet test BrameMex.sln
+log="$(mktemp)"
+set +e
+dotnet test BrameMex.sln 2>&1 | tee "$log"
+status=${PIPESTATUS[0]}
+set -e
+passed=$(grep -oE 'Passed: +[0-9]+' "$log" | awk '{ n += $2 } END { print n + 0 }')
+failed=$(grep -oE 'Failed: +[0-9]+' "$log" | awk '{ n += $2 } END { print n + 0 }')
+rm -f "$log"
+echo "$passed passed, $failed failed"
+exit "$status"
