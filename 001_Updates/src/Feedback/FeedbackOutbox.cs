@@ -53,9 +53,7 @@ public sealed record OutboxRound(List<(string Id, string Title, FeedbackSent Tic
 /// </summary>
 public sealed class FeedbackOutbox
 {
-    public FeedbackOutbox(string? folder = null) => Folder = folder ?? Path.Combine(FeedbackPaths.LocalFolder, "outbox");
-
-    public string Folder { get; }
+    public string Folder { get; } = Path.Combine(FeedbackPaths.LocalFolder, "outbox");
 
     private string FileOf(string id) => Path.Combine(Folder, id + ".json");
     private string LockOf(string id) => Path.Combine(Folder, id + ".sending");
@@ -153,9 +151,7 @@ public sealed class FeedbackSentLog
 {
     private static readonly object Gate = new();
 
-    public FeedbackSentLog(string? file = null) => File = file ?? Path.Combine(FeedbackPaths.LocalFolder, "sent.json");
-
-    public string File { get; }
+    public string File { get; } = Path.Combine(FeedbackPaths.LocalFolder, "sent.json");
 
     /// <summary>A server's sent reports, newest first.</summary>
     public List<FeedbackSent> For(string server)
