@@ -152,12 +152,12 @@ public class ImportTests
                 <spine><itemref idref="a"/><itemref idref="b"/></spine></package>
                 """),
             ("OEBPS/text/one.xhtml", """<html><head><style>p{}</style></head><body><h1>Start</h1><p>The <em>river</em> runs.<br/>On and on.</p><img src="x.png"/></body></html>"""),
-            ("OEBPS/text/two.xhtml", """<html><body><ol><li>Go <strong>north</strong></li><li>Rest</li></ol><script>skip()</script></body></html>"""));
+            ("OEBPS/text/two.xhtml", """<html><body><ol><li>Go <strong>north</strong></li><li>Rest</li><li><p>One</p> <p>Two</p></li></ol><script>skip()</script></body></html>"""));
 
         var result = EpubImporter.Import(path, Options);
 
         Assert.Equal("River Book", result.Title);
-        Assert.Equal("# Start\n\nThe *river* runs.\nOn and on.\n\n1. Go **north**\n\n2. Rest\n", result.Markup);
+        Assert.Equal("# Start\n\nThe *river* runs.\nOn and on.\n\n1. Go **north**\n\n2. Rest\n\n3. One\n\nTwo\n", result.Markup);
         Assert.Equal(["1 picture was left out."], result.Warnings);
     }
 

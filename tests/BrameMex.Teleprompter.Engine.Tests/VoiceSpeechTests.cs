@@ -52,6 +52,7 @@ public class VoiceSpeechTests
         using var follower = new VoiceFollower();
         follower.SetScript(Doc.Words, -1);
 
+        Assert.Throws<InvalidOperationException>(() => follower.Start(mics.Count, new VoiceOptions()));
         follower.Start(monitor, new VoiceOptions());
         Run("paplay", Wav.Value);
         for (var i = 0; i < 40 && follower.Position < Doc.Words.Count - 4; i++) await Task.Delay(100);

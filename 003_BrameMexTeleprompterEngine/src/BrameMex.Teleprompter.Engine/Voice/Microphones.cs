@@ -66,7 +66,9 @@ public static unsafe class Microphones
     /// <summary>Opens a capture device by its number in <see cref="List"/>, or the default one for -1, at the sample rate asked.</summary>
     public static IMicrophone Open(int device, int sampleRate)
     {
-        var name = device >= 0 ? List()[device] : null;
+        var name = device >= 0
+            ? List().ElementAtOrDefault(device) ?? throw new InvalidOperationException($"there is no microphone number {device}")
+            : null;
         var open = (delegate* unmanaged[Cdecl]<byte*, uint, int, int, IntPtr>)Fn("alcCaptureOpenDevice");
         IntPtr handle;
         fixed (byte* p = name is null ? null : Encoding.UTF8.GetBytes(name + "\0"))

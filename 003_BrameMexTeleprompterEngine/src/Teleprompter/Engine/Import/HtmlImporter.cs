@@ -116,6 +116,12 @@ public static partial class HtmlImporter
                     }
                     else
                     {
+                        if (BlockNames.Contains(child.Name) && buffer.HasText)
+                        {
+                            // the item's first paragraph carries the bullet; a later one is a paragraph of its own
+                            buffer.WriteTo(writer, true);
+                            buffer = new ParagraphBuffer { Indent = depth };
+                        }
                         Inline(child, buffer, RunStyle.None);
                     }
                 }
