@@ -4,6 +4,8 @@
 // /admin/tickets/{ticket}/status and /reply are its own, for tests and for a person trying My feedback.
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Encodings.Web;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace BrameMex.Stubs.FeedbackServer;
@@ -11,6 +13,9 @@ namespace BrameMex.Stubs.FeedbackServer;
 public static class FeedbackSite
 {
     public static readonly JsonObject Limits = new() { ["maxAttachments"] = 5, ["maxAttachmentBytes"] = 10_000_000L, ["maxBodyBytes"] = 100_000L };
+
+    // a report's text is counted as the client writes it: UTF-8 itself, not \u escapes
+    private static readonly JsonSerializerOptions AsWritten = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     private static readonly string[] Kinds = ["bug", "feature", "question", "praise", "other"];
     private static readonly Dictionary<string, string> Labels = new()
@@ -76,8 +81,6 @@ public static class FeedbackSite
             return Results.Json(new JsonObject { ["clientId"] = id, ["key"] = Convert.ToBase64String(key), ["limits"] = Limits.DeepClone() });
         });
 
-        app.MapGet("/limits", () => Results.Json(Limits));
-
         app.MapPost("/submit", async (HttpRequest r) =>
         {
             var (client, body, refusal) = await Check(r);
@@ -107,7 +110,7 @@ public static class FeedbackSite
             }
             if (total > (long)Limits["maxAttachmentBytes"]!) return Refuse(413, "files-too-large", "The files are larger than the site takes.");
             report["attachments"] = new JsonArray();
-            if (Encoding.UTF8.GetByteCount(report.ToJsonString()) > (long)Limits["maxBodyBytes"]!)
+            if (Encoding.UTF8.GetByteCount(report.ToJsonString(AsWritten)) > (long)Limits["maxBodyBytes"]!)
                 return Refuse(413, "text-too-large", "The report's text is longer than the site takes.");
             Ticket ticket;
             lock (gate)

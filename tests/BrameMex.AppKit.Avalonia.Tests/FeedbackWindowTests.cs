@@ -2,6 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -83,7 +84,8 @@ public class FeedbackWindowTests
     public void PreviewShowsTheWholeReportWithSystemLogAndLicence()
     {
         var log = Path.Combine(Directory.CreateTempSubdirectory().FullName, "engine.log");
-        File.WriteAllLines(log, Enumerable.Range(1, 300).Select(i => $"{i} " + new string('€', 150)));
+        // all 200 lines fit the log reader's 40,000 characters, but not, with the rest, the report's 100 KB
+        File.WriteAllLines(log, Enumerable.Range(1, 200).Select(i => $"{i} " + new string('€', 190)));
         var svc = Service(log);
         svc.Client.LicenseProvider = () => new FeedbackLicense(new JsonObject { ["name"] = "Ann Example", ["level"] = "Pro" });
         var form = svc.Open("bug");
@@ -99,8 +101,9 @@ public class FeedbackWindowTests
         Assert.NotNull(report["system"]!["Os"]);
         // the log is cut from its start until the report's text fits
         var sentLog = (string)report["log"]!;
-        Assert.EndsWith("300 " + new string('€', 150), sentLog);
-        Assert.True(sentLog.Length < 40_000);
+        Assert.EndsWith("200 " + new string('€', 190), sentLog);
+        Assert.False(sentLog.StartsWith("1 "));
+        Assert.True(FeedbackClient.TextBytes(FeedbackJson.FromJson(report.AsObject())) <= FeedbackLimits.Contract.MaxBodyBytes);
         Assert.Contains("over plain HTTP, to a test server", Find<TextBlock>(form, "PreviewIntro").Text);
     }
 
@@ -129,6 +132,20 @@ public class FeedbackWindowTests
     }
 
     [AvaloniaFact]
+    public async Task LongNonLatinReportGoesAsTextItself()
+    {
+        var form = Service().Open("bug");
+        var body = string.Concat(Enumerable.Repeat("Окно остаётся серым. ", 1000))[..19_000];
+        form.SetDraft("Серое окно", body);
+
+        form.ShowPreview();
+        Assert.Contains(body, Find<TextBox>(form, "PreviewText").Text);
+        var result = await form.SendAsync();
+
+        Assert.StartsWith("BMX-", result!.Sent!.Ticket);
+    }
+
+    [AvaloniaFact]
     public async Task UnreachableSiteSavesTheReportAndSendThemNowSendsIt()
     {
         var port = new Uri(Url).Port + 1;
@@ -145,13 +162,18 @@ public class FeedbackWindowTests
         await mine.Refresh();
         Assert.Equal(1, (int)Json(mine.Describe())["outbox"]!);
 
+        // Send them now sends the reports saved for other servers too
+        Service().SaveForLater(FeedbackReport.For(Program, "bug", "Saved for another server", ""));
         var site = FeedbackSite.Build($"http://127.0.0.1:{port}");
         await site.StartAsync();
         try
         {
-            var round = await svc.SendOutbox();
-            Assert.Equal(["Saved while the site is down"], round.Sent.Select(s => s.Title));
-            Assert.Equal(0, svc.Status().Outbox);
+            Dispatcher.UIThread.RunJobs();
+            Find<Button>(mine, "SendNowButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var status = Find<TextBlock>(mine, "StatusText");
+            for (var i = 0; i < 100 && !status.Text!.StartsWith("Sent"); i++) await Task.Delay(50);
+            Assert.Equal("Sent 2 reports.", status.Text);
+            Assert.Equal((0, 0), (svc.Status().Outbox, svc.Status().OutboxOtherServers));
         }
         finally
         {
@@ -191,7 +213,10 @@ public class FeedbackWindowTests
         form.SetDraft("Half a report", "");
         form.Close();
         Assert.True(form.IsVisible);
-        form.CloseQuietly();
+        var question = Assert.Single(form.OwnedWindows);
+        Assert.Contains(question.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Close without sending? What you wrote is not kept.");
+        question.GetLogicalDescendants().OfType<Button>().First(b => (string?)b.Content == "Yes").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
         Assert.False(form.IsVisible);
     }
 
@@ -219,9 +244,10 @@ public class FeedbackWindowTests
         Assert.Contains("a test server", Find<TextBlock>(page, "Intro").Text);
         page.Close();
 
-        svc.Client.LicenseProvider = () => null;
+        svc.Client.LicenseProvider = () => new FeedbackLicense(new JsonObject { ["name"] = "Ann Example", ["level"] = "Pro" });
         page = svc.OpenPrivacy();
         Assert.Equal(cards + 1, Find<StackPanel>(page, "Sections").Children.Count);
+        Assert.Contains(page.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == FeedbackPrivacyWindow.LicenseSection.Heading);
     }
 
     [AvaloniaFact]

@@ -22,12 +22,16 @@ public static class FeedbackPaths
     public static bool SameServer(string? a, string? b) =>
         string.Equals(a?.TrimEnd('/'), b?.TrimEnd('/'), StringComparison.OrdinalIgnoreCase);
 
+    // the folders the feedback windows name: SiggySoft's on Windows, BrameMex's elsewhere
+    private static string Maker => OperatingSystem.IsWindows() ? "SiggySoft" : "BrameMex";
+
     /// <summary>This computer's key for each server: client.json, readable by this user alone.</summary>
     public static string ClientFile =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "BrameMex", "Feedback", "client.json");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), Maker, "Feedback", "client.json");
 
     /// <summary>The outbox and the sent log.</summary>
-    public static string LocalFolder => AppKitPaths.Sub("Feedback");
+    public static string LocalFolder =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), Maker, "Feedback");
 }
 
 /// <summary>A ticket on the site, with its status and replies.</summary>
@@ -73,7 +77,7 @@ public sealed class FeedbackClient
     {
         var json = FeedbackJson.ToJson(report);
         json["attachments"] = new JsonArray();
-        return Encoding.UTF8.GetByteCount(json.ToJsonString());
+        return Encoding.UTF8.GetByteCount(json.ToJsonString(FeedbackJson.Options));
     }
 
     /// <summary>The report as the site takes it; one over the limits is refused before anything is sent.</summary>
@@ -85,7 +89,7 @@ public sealed class FeedbackClient
             throw new FeedbackException("files-too-large", $"The files come to more than the {Size(limits.MaxAttachmentBytes)} a report can carry.");
         if (TextBytes(report) > limits.MaxBodyBytes)
             throw new FeedbackException("text-too-large", $"The report's text is more than the {Size(limits.MaxBodyBytes)} a report can carry.");
-        return Encoding.UTF8.GetBytes(FeedbackJson.ToJson(report).ToJsonString());
+        return Encoding.UTF8.GetBytes(FeedbackJson.ToJson(report).ToJsonString(FeedbackJson.Options));
     }
 
     /// <summary>Sends a report and gives its ticket. A site that can't be reached throws code "unreachable"; a report it refuses

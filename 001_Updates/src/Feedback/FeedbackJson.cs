@@ -1,3 +1,4 @@
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -6,7 +7,10 @@ namespace BrameMex.AppKit.Feedback;
 /// <summary>A report as the site takes it: JSON, each file's bytes in base64.</summary>
 public static class FeedbackJson
 {
-    private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
+    /// <summary>How a report is written out for the preview, the size check and the site alike: its text as UTF-8 itself, not as
+    /// \u escapes.</summary>
+    public static readonly JsonSerializerOptions Options = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    private static readonly JsonSerializerOptions Indented = new(Options) { WriteIndented = true };
 
     public static JsonObject ToJson(FeedbackReport r, bool bytes = true) => new()
     {
