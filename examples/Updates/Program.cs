@@ -8,7 +8,7 @@ VelopackApp.Build().Run();
 var configured = args.FirstOrDefault(a => !a.StartsWith("--"));
 var feed = AppUpdater.FeedFor(configured, builtIn: "");
 var updater = new AppUpdater(feed, Console.WriteLine);
-var version = updater.InstalledVersion ?? typeof(AppUpdater).Assembly.GetName().Version?.ToString(3) ?? "";
+var version = updater.InstalledVersion ?? typeof(Program).Assembly.GetName().Version?.ToString(3) ?? "";
 
 void Show()
 {

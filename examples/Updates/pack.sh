@@ -6,13 +6,14 @@ set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 root="$(cd "$here/../.." && pwd)"
 feed="$(realpath -m "${1:-$root/.tmp/updates/feed}")"
-work="$(dirname "$feed")/build"
+work="$(mktemp -d)"
+trap 'rm -rf "$work"' EXIT
 rid="$(dotnet --info | awk '/RID:/ {print $2; exit}')"
 cd "$root"
 # vpk builds the AppImage's file system with mksquashfs
 command -v mksquashfs >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq squashfs-tools >/dev/null; }
 dotnet tool restore >/dev/null
-rm -rf "$feed" "$work"
+rm -rf "$feed"
 for version in 1.0.0 1.0.1; do
   dotnet publish "$here/Updates.csproj" -c Release -r "$rid" --self-contained -p:Version=$version -o "$work/$version" >/dev/null
   dotnet vpk pack --packId BrameMexUpdatesExample --packVersion $version --packDir "$work/$version" \

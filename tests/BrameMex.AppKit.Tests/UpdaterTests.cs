@@ -3,6 +3,8 @@ using BrameMex.AppKit.Updates;
 
 namespace BrameMex.AppKit.Tests;
 
+// with the end-to-end test, not beside it: this class changes the process's own folder and feed variable for a moment
+[Collection(nameof(AppUpdater))]
 public class UpdaterTests
 {
     // as a program does at its start, before it makes an updater
@@ -26,23 +28,38 @@ public class UpdaterTests
     }
 
     [Fact]
-    public void HostInstallNamesTheInstallationACopyRunsInside()
+    public void ACopyInsideAnotherInstallationSaysWhoseItIs()
     {
         var root = Directory.CreateTempSubdirectory().FullName;
         var host = Path.Combine(root, "HostApp");
         var app = Directory.CreateDirectory(Path.Combine(host, "current", "tools", "Example")).FullName;
         File.WriteAllText(Path.Combine(host, "Update.exe"), "");
+        // the updater a copy run from that folder makes, and its setup line
+        (string? PartOf, string Detail) RunFrom(string folder)
+        {
+            var own = AppContext.BaseDirectory;
+            AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", folder);
+            try
+            {
+                var updater = new AppUpdater("/feed", _ => { });
+                return (updater.PartOf, updater.Line("Example", "1.0.0", checkAtStart: true).Detail);
+            }
+            finally
+            {
+                AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", own);
+            }
+        }
 
         // no manifest: the folder holding Update.exe
-        Assert.Equal("HostApp", AppUpdater.HostInstall(app));
+        Assert.Equal(("HostApp", "Part of HostApp, which installs it and keeps it up to date."), RunFrom(app));
         File.WriteAllText(Path.Combine(host, "current", "sq.version"), "<package><id>host.app</id></package>");
-        Assert.Equal("host.app", AppUpdater.HostInstall(app));
+        Assert.Equal("host.app", RunFrom(app).PartOf);
         File.WriteAllText(Path.Combine(host, "current", "sq.version"), "<package><id>host.app</id><title>Host &amp; Co</title></package>");
-        Assert.Equal("Host & Co", AppUpdater.HostInstall(app + "/"));
+        Assert.Equal("Host & Co", RunFrom(app + "/").PartOf);
 
         // an app whose own folder is current updates itself; a folder outside any installation belongs to none
-        Assert.Null(AppUpdater.HostInstall(Path.Combine(host, "current")));
-        Assert.Null(AppUpdater.HostInstall(root));
+        Assert.Null(RunFrom(Path.Combine(host, "current")).PartOf);
+        Assert.Null(RunFrom(root).PartOf);
     }
 
     [Fact]
@@ -54,8 +71,7 @@ public class UpdaterTests
         Assert.Equal((SetupStatus.Off, "Prompter 1.2.0"), (line.Status, line.Title));
         Assert.StartsWith("No update feed is set", line.Detail);
 
-        var log = new List<string>();
-        var plain = new AppUpdater(Path.GetTempPath(), log.Add);
+        var plain = new AppUpdater(Path.GetTempPath(), _ => { });
         Assert.Equal(UpdateState.NotInstalled, plain.State);
         Assert.False(plain.IsInstalled);
         Assert.Equal(UpdateState.NotInstalled, plain.CheckAndDownload(CancellationToken.None).Result);
