@@ -50,7 +50,8 @@ public class ImportTests
                 <w:p><w:commentRangeStart w:id="0"/><w:r><w:t xml:space="preserve">Hello </w:t></w:r><w:r><w:rPr><w:b/></w:rPr><w:t>everyone</w:t></w:r><w:r><w:rPr><w:color w:val="FF0000"/></w:rPr><w:t xml:space="preserve"> here</w:t></w:r></w:p>
                 <w:p><w:pPr><w:numPr><w:ilvl w:val="0"/><w:numId w:val="1"/></w:numPr></w:pPr><w:r><w:t>First point</w:t></w:r></w:p>
                 <w:p><w:pPr><w:numPr><w:ilvl w:val="0"/><w:numId w:val="1"/></w:numPr></w:pPr><w:r><w:t>Second point</w:t></w:r></w:p>
-                <w:p><w:r><w:br w:type="page"/></w:r><w:r><w:t>Next slide</w:t></w:r></w:p>
+                <w:p><w:pPr><w:sectPr/></w:pPr><w:r><w:br w:type="page"/></w:r><w:r><w:t>Next slide</w:t></w:r></w:p>
+                <w:p><w:r><w:t>Same slide</w:t></w:r></w:p><w:sectPr><w:type w:val="continuous"/></w:sectPr>
                 </w:body></w:document>
                 """));
 
@@ -69,6 +70,8 @@ public class ImportTests
             ---
 
             Next slide
+
+            Same slide
 
             """, result.Markup);
         var doc = MarkupParser.Parse(result.Markup);
@@ -164,8 +167,9 @@ public class ImportTests
     [Fact]
     public void ScreenplayTableAndRichTextGiveSpeakersAndEmphasis()
     {
-        var fountain = FountainImporter.Import(Write("play.fountain", "Title: The Play\n\nINT. HOUSE - DAY\n\nBOB\n(quietly)\nHello *there*.\n"), Options);
+        var fountain = FountainImporter.Import(Write("play.fountain", "Title: The Play\n\nINT. HOUSE - DAY\n\n!SILENCE.\nThe lights go out.\n\nBOB\n(quietly)\nHello *there*.\n"), Options);
         Assert.Equal("The Play", fountain.Title);
+        Assert.Contains("[SILENCE. The lights go out.]", fountain.Markup);
         Assert.Contains("BOB: [quietly]", fountain.Markup);
         Assert.Contains("Hello *there*.", fountain.Markup);
         Assert.Equal("BOB", MarkupParser.Parse(fountain.Markup).Blocks.Last().Speaker);
@@ -175,10 +179,11 @@ public class ImportTests
         Assert.Equal(["ANNA", "BOB"], doc.Blocks.Select(b => b.Speaker).Distinct());
         Assert.Equal("good evening hi", string.Join(' ', doc.Words.Select(w => w.Norm)));
 
-        var rtf = RtfImporter.Import(Write("memo.rtf", @"{\rtf1\ansi\ansicpg1252{\colortbl;\red255\green0\blue0;}{\info{\title Memo}}Caf\'e9 is {\b open}, {\cf1 red} now.\par Next\page Last\par}"), Options);
+        var rtf = RtfImporter.Import(Write("memo.rtf", @"{\rtf1\ansi\ansicpg1252{\colortbl;\red255\green0\blue0;}{\info{\title Memo}}Caf\'e9 is {\b open}, {\cf1 red} now.\par Next\page Last\par\sect\sectd\sbknone Runs on\par}"), Options);
         Assert.Equal("Memo", rtf.Title);
         Assert.Contains("Café is **open**, {#FF0000}red{/} now.", rtf.Markup);
         Assert.Contains("---", rtf.Markup);
+        Assert.Contains("Last\n\nRuns on", rtf.Markup);
     }
 
     [Fact]
@@ -195,6 +200,13 @@ public class ImportTests
         Assert.Equal("notes", result.Title);
         Assert.Equal(2, MarkupParser.Parse(result.Markup).SlideCount);
         Assert.Contains("The quick brown fox jumps.", result.Markup);
+
+        // a page that holds nothing but its number leaves nothing to read
+        builder = new PdfDocumentBuilder();
+        font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        builder.AddPage(UglyToad.PdfPig.Content.PageSize.A4).AddText("1", 12, new(300, 40), font);
+        File.WriteAllBytes(pdf, builder.Build());
+        Assert.Equal("\n", PdfImporter.Import(pdf, Options).Markup);
 
         var doc = Write("old.doc", "not really a doc");
         var refusal = Assert.Throws<NotSupportedException>(() => LegacyWordImporter.Import(doc, Options));

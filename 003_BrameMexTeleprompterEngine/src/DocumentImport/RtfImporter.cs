@@ -397,8 +397,9 @@ public static class RtfImporter
 					if (_s.Dest == Dest.Text)
 					{
 						Paragraph();
-						if (!_sectionNoBreak)
-							_para.BreakBefore = true;
+						// the section that opens here says how it breaks in the words that follow (\sbk...), so its
+						// first paragraph is marked and the break is settled when that paragraph ends
+						_para.BreakBefore = true;
 					}
 					return;
 				case "sectd": _sectionNoBreak = false; return;   // a new section starts with a plain break
@@ -605,6 +606,8 @@ public static class RtfImporter
 				_para.Heading = heading;
 				_para.Bullet = null;
 			}
+			if (_sectionNoBreak)
+				_para.BreakBefore = false;
 			_para.WriteTo(Writer, _options.PageBreaksAsSlides);
 			_para = new ParagraphBuffer();
 		}

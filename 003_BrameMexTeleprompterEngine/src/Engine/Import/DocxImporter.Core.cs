@@ -377,7 +377,10 @@ public static class DocxImporter
             var sectPr = pPr?.Element(_ns + "sectPr");
             if (sectPr != null)
             {
-                var type = Val(sectPr.Element(_ns + "type")) ?? "nextPage";
+                // A section's type says how it starts after the one before, so the break after this
+                // paragraph is the next section's.
+                var next = p.ElementsAfterSelf().SelectMany(e => e.DescendantsAndSelf(_ns + "sectPr")).FirstOrDefault();
+                var type = Val(next?.Element(_ns + "type")) ?? "nextPage";
                 buf.BreakAfter = type is "nextPage" or "evenPage" or "oddPage";
             }
 

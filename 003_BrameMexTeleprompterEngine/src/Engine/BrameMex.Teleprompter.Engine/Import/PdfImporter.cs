@@ -277,11 +277,12 @@ public static partial class PdfImporter
 
     private static void Write(List<List<Line>> pages, MarkupWriter w, ImportOptions options)
     {
-        // The body size is the one most of the text is set in.
+        // The body size is the one most of the text is set in; none when every line was a page
+        // number or a header.
         double body = pages.SelectMany(p => p).ToList()
             .GroupBy(l => Math.Round(l.Size))
             .OrderByDescending(g => g.Sum(l => l.Text.Length))
-            .First().First().Size;
+            .FirstOrDefault()?.First().Size ?? 0;
         // The usual distance between lines is the median gap of the whole file,
         // or 1.2 of the body size when there is none. A page with too few lines
         // keeps it.

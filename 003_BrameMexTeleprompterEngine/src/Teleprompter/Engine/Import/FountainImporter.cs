@@ -195,7 +195,7 @@ public static partial class FountainImporter
                 i++;
                 continue;
             }
-            if (line.StartsWith('>') || (blankBefore && blankAfter && IsUpper(line) && line.EndsWith("TO:", StringComparison.Ordinal)))
+            if (line.StartsWith('>') || (blankBefore && blankAfter && !line.StartsWith('!') && IsUpper(line) && line.EndsWith("TO:", StringComparison.Ordinal)))
             {
                 Direction(w, raw.Trim().TrimStart('>'), extras);
                 blankBefore = false;
@@ -215,7 +215,7 @@ public static partial class FountainImporter
                 blankBefore = false;
                 continue;
             }
-            if (blankBefore && !blankAfter && (line.StartsWith('@') || IsCharacter(line)))
+            if (blankBefore && !blankAfter && !line.StartsWith('!') && (line.StartsWith('@') || IsCharacter(line)))
             {
                 i = Dialogue(lines, i, w, extras);
                 blankBefore = false;
