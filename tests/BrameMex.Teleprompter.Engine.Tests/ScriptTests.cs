@@ -49,6 +49,10 @@ public class ScriptTests
         Assert.Equal(2, doc.SentenceStart(5));
         Assert.Equal(9, doc.SentenceStart(10));
         Assert.Equal(12, doc.SentenceStart(13));
+
+        // an escaped comment opener is text, and the lines after it keep their own blocks
+        var escaped = MarkupParser.Parse("Type \\<!-- to open one.\n\n# Next\n");
+        Assert.Equal(["Next"], escaped.Sections.Select(s => s.Title));
     }
 
     [Fact]

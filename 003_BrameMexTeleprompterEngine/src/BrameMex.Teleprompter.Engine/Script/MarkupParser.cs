@@ -470,6 +470,8 @@ public static partial class MarkupParser
         var at = 0;
         while ((at = text.IndexOf("<!--", at, StringComparison.Ordinal)) >= 0)
         {
+            // "\<!--" is the opener written as text, as the inline pass reads it too.
+            if (at > 0 && text[at - 1] == '\\') { at += 4; continue; }
             var close = text.IndexOf("-->", at + 4, StringComparison.Ordinal);
             var next = close < 0 ? text.Length : close + 3;
             ranges.Add((at, next));
