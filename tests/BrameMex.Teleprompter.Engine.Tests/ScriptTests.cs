@@ -53,6 +53,9 @@ public class ScriptTests
         // an escaped comment opener is text, and the lines after it keep their own blocks
         var escaped = MarkupParser.Parse("Type \\<!-- to open one.\n\n# Next\n");
         Assert.Equal(["Next"], escaped.Sections.Select(s => s.Title));
+        // and escaped marks at the edges of an emphasis stay inside it
+        var quoted = Assert.Single(MarkupParser.Parse(@"*\*quoted\**").Blocks[0].Runs);
+        Assert.Equal(("*quoted*", RunStyle.Italic), (quoted.Text, quoted.Style));
     }
 
     [Fact]

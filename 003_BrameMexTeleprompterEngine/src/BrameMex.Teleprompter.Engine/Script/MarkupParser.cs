@@ -762,7 +762,8 @@ public static partial class MarkupParser
         private static int FindEmphasisClose(string s, int from, int to, string token)
         {
             var unit = token[0];
-            for (var i = from + 1; i + token.Length <= to; i++)
+            // an escape that opens the span is skipped with the character it protects
+            for (var i = s[from] == '\\' ? from + 2 : from + 1; i + token.Length <= to; i++)
             {
                 if (s[i] == '\\') { i++; continue; }
                 if (!Starts(s, i, to, token) || char.IsWhiteSpace(s[i - 1])) continue;
@@ -772,7 +773,7 @@ public static partial class MarkupParser
                 if (token.Length == 1)
                 {
                     if (i + 1 < to && s[i + 1] == unit) { i++; continue; }
-                    if (s[i - 1] == unit) continue;
+                    if (s[i - 1] == unit && s[i - 2] != '\\') continue;
                 }
                 else
                 {
