@@ -173,6 +173,10 @@ public class ImportTests
         Assert.Contains("BOB: [quietly]", fountain.Markup);
         Assert.Contains("Hello *there*.", fountain.Markup);
         Assert.Equal("BOB", MarkupParser.Parse(fountain.Markup).Blocks.Last().Speaker);
+        var lyric = Write("song.fountain", "[[softly]]~Sing a song\n~of sixpence\n");
+        var song = Task.Run(() => FountainImporter.Import(lyric, Options));
+        Assert.True(song.Wait(10_000), "a lyric that opens with a note did not finish");
+        Assert.Equal("{{softly}}Sing a song\nof sixpence\n", song.Result.Markup);
 
         var table = CsvImporter.Import(Write("lines.csv", "Speaker;Text;Notes\nAnna;Good evening;smile\nBob;Hi;\n"), Options);
         var doc = MarkupParser.Parse(table.Markup);

@@ -205,10 +205,11 @@ public static partial class FountainImporter
             if (line.StartsWith('~'))
             {
                 w.BeginParagraph();
-                for (var first = true; i < lines.Length && lines[i].Trim().StartsWith('~'); first = false)
+                // a note or boneyard may stand before a line's '~'
+                for (var first = true; i < lines.Length && Placeholder().Replace(lines[i], "").Trim().StartsWith('~'); first = false)
                 {
                     if (!first) w.LineBreak();
-                    Rich(w, lines[i].Trim()[1..], extras);
+                    Rich(w, lines[i].Trim().Remove(lines[i].Trim().IndexOf('~'), 1), extras);
                     i++;
                 }
                 w.EndParagraph();
