@@ -1,9 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
 using Path = Avalonia.Controls.Shapes.Path;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using System.Threading.Tasks;
@@ -18,60 +16,59 @@ internal sealed class FeedbackDialog : Window
 {
     private FeedbackDialog(string text, string title)
     {
+        FeedbackTheme.Prepare(this);
+        Title = title;
+        SizeToContent = SizeToContent.WidthAndHeight;
+        CanResize = false;
+        ShowInTaskbar = false;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        FontSize = 13;
+        FeedbackTheme.UseResource(this, BackgroundProperty, "Bg");
+        FeedbackTheme.UseResource(this, ForegroundProperty, "Ink");
+        FeedbackTheme.UseResource(this, FontFamilyProperty, "UiFont");
 
-                FeedbackTheme.Prepare(this);
-                Title = title;
-                SizeToContent = SizeToContent.WidthAndHeight;
-                CanResize = false;
-                ShowInTaskbar = false;
-                WindowStartupLocation = WindowStartupLocation.CenterOwner;
-                FontSize = 13;
-                FeedbackTheme.UseResource(this, BackgroundProperty, "Bg");
-                FeedbackTheme.UseResource(this, ForegroundProperty, "Ink");
-                FeedbackTheme.UseResource(this, FontFamilyProperty, "UiFont");
+        // The question icon, filled with the accent colour.
+        var icon = new Path { Width = 26, Height = 26, Stretch = Stretch.Uniform,
+            Margin = new Thickness(0, 0, 14, 0), VerticalAlignment = VerticalAlignment.Top };
+        FeedbackTheme.UseResource(icon, Path.DataProperty, "IconFeedbackQuestion");
+        FeedbackTheme.UseResource(icon, Shape.FillProperty, "Accent");
+        DockPanel.SetDock(icon, Dock.Left);
 
-                // The question icon, filled with the accent colour.
-                var icon = new Path { Width = 26, Height = 26, Stretch = Stretch.Uniform,
-                    Margin = new Thickness(0, 0, 14, 0), VerticalAlignment = VerticalAlignment.Top };
-                FeedbackTheme.UseResource(icon, Path.DataProperty, "IconFeedbackQuestion");
-                FeedbackTheme.UseResource(icon, Shape.FillProperty, "Accent");
-                DockPanel.SetDock(icon, Dock.Left);
+        var yes = new Button { Content = "Yes", MinWidth = 86, Margin = new Thickness(0, 0, 8, 0),
+            HorizontalContentAlignment = HorizontalAlignment.Center };
 
-                var yes = new Button { Content = "Yes", MinWidth = 86, Margin = new Thickness(0, 0, 8, 0),
-                    HorizontalContentAlignment = HorizontalAlignment.Center };
+        var no = new Button { Content = "No", MinWidth = 86, IsDefault = true, IsCancel = true,
+            HorizontalContentAlignment = HorizontalAlignment.Center };
 
-                var no = new Button { Content = "No", MinWidth = 86, IsDefault = true, IsCancel = true,
-                    HorizontalContentAlignment = HorizontalAlignment.Center };
+        yes.Click += (_, _) => Close(true);
+        no.Click += (_, _) => Close(false);
 
-                yes.Click += (_, _) => Close(true);
-                no.Click += (_, _) => Close(false);
+        // Yes first, No last.
+        var row = new StackPanel { Orientation = Orientation.Horizontal,
+            HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 18, 0, 0) };
+        row.Children.Add(yes);
+        row.Children.Add(no);
+        DockPanel.SetDock(row, Dock.Bottom);
 
-                // Yes first, No last.
-                var row = new StackPanel { Orientation = Orientation.Horizontal,
-                    HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 18, 0, 0) };
-                row.Children.Add(yes);
-                row.Children.Add(no);
-                DockPanel.SetDock(row, Dock.Bottom);
+        var content = new DockPanel();
+        content.Children.Add(row);
+        content.Children.Add(icon);
+        content.Children.Add(new TextBlock
+        {
+            Text = text, TextWrapping = TextWrapping.Wrap, MaxWidth = 420,
+            VerticalAlignment = VerticalAlignment.Center,
+        });
 
-                var content = new DockPanel();
-                content.Children.Add(row);
-                content.Children.Add(icon);
-                content.Children.Add(new TextBlock
-                {
-                    Text = text, TextWrapping = TextWrapping.Wrap, MaxWidth = 420,
-                    VerticalAlignment = VerticalAlignment.Center,
-                });
+        var frame = new Border
+        {
+            Padding = new Thickness(22, 18, 22, 18),
+            Child = content,
+        };
+        FeedbackTheme.UseResource(frame, Border.BackgroundProperty, "Bg");
+        Content = frame;
 
-                var frame = new Border
-                {
-                    Padding = new Thickness(22, 18, 22, 18),
-                    Child = content,
-                };
-                FeedbackTheme.UseResource(frame, Border.BackgroundProperty, "Bg");
-                Content = frame;
-
-                // Focus goes to No, so Enter can't say Yes.
-                Opened += (_, _) => no.Focus();
+        // Focus goes to No, so Enter can't say Yes.
+        Opened += (_, _) => no.Focus();
     }
 
     /// <summary>Shows the confirmation and resumes with whether Yes was chosen.</summary>

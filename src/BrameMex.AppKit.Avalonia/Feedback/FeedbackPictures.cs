@@ -51,13 +51,13 @@ public static class FeedbackPictures
         var dpi = new Vector(96, 96);
         var all = new Rect(0, 0, pw, ph);
 
-        using var window = new RenderTargetBitmap(size, dpi);
-        window.Render(w);                      // the window, its corners still transparent
+        using var drawn = new RenderTargetBitmap(size, dpi);
+        drawn.Render(w);                      // the window, its corners still transparent
         using var backed = new RenderTargetBitmap(size, dpi);
         using (var ctx = backed.CreateDrawingContext())
         {
             ctx.FillRectangle(w.Background ?? Brushes.Black, all);   // the window's background, flat
-            ctx.DrawImage(window, all);                     // beneath the window's own picture
+            ctx.DrawImage(drawn, all);                     // beneath the window's own picture
         }
         return Encode(backed, null);
     }
@@ -80,7 +80,7 @@ public static class FeedbackPictures
             return (name, picture);
         Bitmap bmp;
         try { bmp = new Bitmap(new MemoryStream(picture)); }
-        catch (System.Exception) { return null; }   // unreadable: leave it out, not the report
+        catch (Exception) { return null; }   // unreadable: leave it out, not the report
         using (bmp)
         {
             var jpgName = Path.ChangeExtension(name, ".jpg");
@@ -101,7 +101,7 @@ public static class FeedbackPictures
     public static Bitmap? Thumbnail(byte[] bytes)
     {
         try { return Bitmap.DecodeToWidth(new MemoryStream(bytes), 120); }
-        catch (System.Exception) { return null; }   // a corrupt shot shows no thumbnail
+        catch (Exception) { return null; }   // a corrupt shot shows no thumbnail
     }
 
     private static byte[] Encode(Bitmap src, int? jpegQuality)

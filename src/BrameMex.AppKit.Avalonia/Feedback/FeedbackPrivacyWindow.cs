@@ -1,5 +1,7 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Media;
 using BrameMex.AppKit.Feedback;
 
 namespace BrameMex.AppKit.Avalonia.Feedback;
@@ -23,19 +25,19 @@ public partial class FeedbackPrivacyWindow : Window
             sections.Insert(Math.Min(3, sections.Count), LicenseSection);
         foreach (var (heading, lines) in sections)
         {
-            var card = new Border { Classes = { "Card" }, Padding = new global::Avalonia.Thickness(16, 12, 16, 14) };
+            var card = new Border { Classes = { "Card" }, Padding = new Thickness(16, 12, 16, 14) };
             var stack = new StackPanel();
             stack.Children.Add(new TextBlock
             {
-                Text = heading, FontSize = 14, FontWeight = global::Avalonia.Media.FontWeight.SemiBold,
-                TextWrapping = global::Avalonia.Media.TextWrapping.Wrap
+                Text = heading, FontSize = 14, FontWeight = FontWeight.SemiBold,
+                TextWrapping = TextWrapping.Wrap
             });
             foreach (var line in lines)
             {
                 var text = new TextBlock
                 {
-                    Text = line, Margin = new global::Avalonia.Thickness(0, 6, 0, 0),
-                    TextWrapping = global::Avalonia.Media.TextWrapping.Wrap
+                    Text = line, Margin = new Thickness(0, 6, 0, 0),
+                    TextWrapping = TextWrapping.Wrap
                 };
                 FeedbackTheme.UseResource(text, TextBlock.ForegroundProperty, "Ink2");
                 stack.Children.Add(text);

@@ -9,7 +9,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Avalonia.Platform;
 using Avalonia.Styling;
 
 namespace BrameMex.AppKit.Avalonia.Feedback;
@@ -73,17 +72,17 @@ public static class FeedbackTheme
 		var variant = app?.ActualThemeVariant ?? ThemeVariant.Dark;
 
 		foreach (var (key, fallback) in Fallbacks())
-			if (!(app is not null && app.TryGetResource(key, variant, out var own)))
+			if (app is null || !app.TryGetResource(key, variant, out _))
 				w.Resources[key] = fallback;
 
 		// The styles. Ours whose classes the app's styling also names are dropped, and
 		// the app's win.
-		var mine = AppStyleClasses();
-		if (AvaloniaXamlLoader.Load(StylesUri) is Styles theirs)
-			foreach (var style in theirs.ToList())
-				if (style is Style { Selector: { } selector } && !ClassesIn(selector.ToString()!).Any(mine.Contains))
+		var appClasses = AppStyleClasses();
+		if (AvaloniaXamlLoader.Load(StylesUri) is Styles ours)
+			foreach (var style in ours.ToList())
+				if (style is Style { Selector: { } selector } && !ClassesIn(selector.ToString()!).Any(appClasses.Contains))
 				{
-					theirs.Remove(style);
+					ours.Remove(style);
 					w.Styles.Add(style);
 				}
 

@@ -5,13 +5,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using BrameMex.AppKit.Avalonia.Feedback;
 using BrameMex.AppKit.Feedback;
 
 namespace BrameMex.AppKit.Avalonia.Feedback;
@@ -167,7 +164,7 @@ public partial class FeedbackWindow : Window
 						ShowProblem("\"" + name + "\" does not fit in what is left of the " + FeedbackClient.Size(limits.MaxAttachmentBytes) + " for files.");
 						continue;
 					}
-					attachment = FeedbackAttachment.FromBytes(shrunk.Value.Item1, shrunk.Value.Item2);
+					attachment = FeedbackAttachment.FromBytes(shrunk.Value.Name, shrunk.Value.Bytes);
 				}
 				_files.Add(new AttachmentRow(attachment));
 			}
@@ -205,8 +202,8 @@ public partial class FeedbackWindow : Window
 	// it; a size the store will not give reads as just above the cap.
 	private static async Task<long> SizeOf(IStorageFile file)
 	{
-		try { return (long)((await file.GetBasicPropertiesAsync()).Size ?? 50_000_001); }
-		catch (Exception) { return 50_000_001; }
+		try { return (long)((await file.GetBasicPropertiesAsync()).Size ?? LargestFile + 1); }
+		catch (Exception) { return LargestFile + 1; }
 	}
 
 	private void Remove_Click(object? sender, RoutedEventArgs e)

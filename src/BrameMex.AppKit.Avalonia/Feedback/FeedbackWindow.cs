@@ -1,9 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Platform.Storage;
 using BrameMex.AppKit.Feedback;
 using System;
 using System.Collections.Generic;
@@ -287,8 +285,8 @@ namespace BrameMex.AppKit.Avalonia.Feedback
                     ShowProblem($"At most {limits.MaxAttachments} files can go with a report.");
                     break;
                 }
-                var wait = limits.MaxAttachmentBytes - _files.Sum(f => f.Attachment.ByteCount);
-                var fit = FeedbackPictures.Fit(picture.Name, picture.Png, wait);
+                var room = limits.MaxAttachmentBytes - _files.Sum(f => f.Attachment.ByteCount);
+                var fit = FeedbackPictures.Fit(picture.Name, picture.Png, room);
                 if (fit == null)
                 {
                     ShowProblem($"\"{picture.Name}\" does not fit in what is left of the {FeedbackClient.Size(limits.MaxAttachmentBytes)} for files.");

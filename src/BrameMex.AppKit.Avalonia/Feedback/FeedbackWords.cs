@@ -1,18 +1,6 @@
-using System;
-using System.Collections.Generic;
-
-using Avalonia.Controls;
-
-using AvaloniaApp = global::Avalonia.Application;
-
-using BrameMex.AppKit;
-using BrameMex.AppKit.Feedback;
+using Avalonia.Data.Converters;
 
 namespace BrameMex.AppKit.Avalonia.Feedback;
-
-public partial class FeedbackWindow : Window
-{
-}
 
 internal static class FeedbackWords {
     // what this system calls the computer
@@ -23,15 +11,15 @@ internal static class FeedbackWords {
         : "The macOS and .NET versions, the kind of processor and the memory. Problems often depend on them.";
     public static string ClientFile { get; } = OperatingSystem.IsWindows()
         ? @"%APPDATA%\SiggySoft\Feedback\client.json"
-        : Shown(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrameMex", "Feedback", "client.json"));
+        : Shown(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BrameMex", "Feedback", "client.json"));
 
     // the folders we write, shown as the user knows them.
     public static string LocalFolder { get; } = OperatingSystem.IsWindows()
         ? @"%LOCALAPPDATA%\SiggySoft\Feedback"
-        : Shown(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrameMex", "Feedback"));
+        : Shown(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrameMex", "Feedback"));
     public static string ClientFolder { get; } = OperatingSystem.IsWindows()
         ? @"%APPDATA%\SiggySoft\Feedback"
-        : System.IO.Path.GetDirectoryName(ClientFile) ?? ClientFile;
+        : Path.GetDirectoryName(ClientFile) ?? ClientFile;
     public static string OutboxFolder { get; } = OperatingSystem.IsWindows()
         ? @"%LOCALAPPDATA%\SiggySoft\Feedback\outbox"
         : LocalFolder + "/outbox";
@@ -73,7 +61,7 @@ public sealed class OutboxRow
 internal static class FeedbackConverters
 {
     // true when the value equals the parameter
-    public static readonly global::Avalonia.Data.Converters.IValueConverter Is =
-        new global::Avalonia.Data.Converters.FuncValueConverter<string?, string?, bool>(
+    public static readonly IValueConverter Is =
+        new FuncValueConverter<string?, string?, bool>(
             (value, parameter) => value == parameter);
 }

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text;
 using Avalonia.Controls;
-using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using BrameMex.AppKit.Feedback;
@@ -98,7 +97,7 @@ public partial class MyFeedbackWindow : Window
 
     private static TicketRow Row(FeedbackTicket t, string? localUrl)
     {
-        var row = new TicketRow
+        return new TicketRow
         {
             Ticket = t.Ticket,
             Title = t.Title,
@@ -111,7 +110,6 @@ public partial class MyFeedbackWindow : Window
                    (t.UpdatedAt.Length > 0 && t.UpdatedAt != t.SubmittedAt ? $", updated {When(t.UpdatedAt)}" : ""),
             Replies = t.Replies.Select(r => new ReplyRow($"BrameMex, {When(r.At)}", r.Text)).ToList(),
         };
-        return row;
     }
 
     private void ShowTickets(List<TicketRow> rows, string emptyText)
@@ -163,7 +161,7 @@ public partial class MyFeedbackWindow : Window
             var round = await _svc.SendOutbox(true);
             var said = new StringBuilder();
             if (round.Sent.Count == 0) said.Append("Nothing was sent.");
-            else if (round.Sent.Count == 1) said.Append($"Sent 1 report ({round.Sent[0].Item3.Ticket}).");
+            else if (round.Sent.Count == 1) said.Append($"Sent 1 report ({round.Sent[0].Ticket.Ticket}).");
             else said.Append($"Sent {round.Sent.Count} reports.");
             if (round.StoppedBecause is { } stopped) said.Append($" {stopped}");
             await Refresh();

@@ -1,6 +1,5 @@
 using BrameMex.AppKit.Setup;
 using Velopack;
-using Velopack.Locators;
 
 namespace BrameMex.AppKit.Updates;
 

@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Xml.Linq;
-using BrameMex.Teleprompter.Engine.Script;
 
 namespace BrameMex.Teleprompter.Engine.Import;
 

@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.RegularExpressions;
-using BrameMex.Teleprompter.Engine.Script;
 
 namespace BrameMex.Teleprompter.Engine.Import;
 

@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using BrameMex.Teleprompter.Engine.Script;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
-using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Exceptions;
 
 namespace BrameMex.Teleprompter.Engine.Import;

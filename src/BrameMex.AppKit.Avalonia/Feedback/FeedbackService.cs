@@ -200,7 +200,7 @@ public sealed class FeedbackService {
                            + (round.Held > 0 ? $", {round.Held} held" : "")
                            + (round.StoppedBecause != null ? " (" + round.StoppedBecause + ")" : "");
                 Log("feedback: " + line);
-                Note(line, round.Sent.LastOrDefault().Item3?.Ticket);
+                Note(line, round.Sent.LastOrDefault().Ticket?.Ticket);
             }
             return round;
         }
