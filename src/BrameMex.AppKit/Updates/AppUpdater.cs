@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using BrameMex.AppKit.Setup;
 using Velopack;
 
@@ -92,10 +93,10 @@ public sealed class AppUpdater
                 try
                 {
                     var manifest = File.ReadAllText(Path.Combine(installation.FullName, "sq.version"));
-                    var title = System.Text.RegularExpressions.Regex.Match(manifest, "<title>([^<]+)</title>");
+                    var title = Regex.Match(manifest, "<title>([^<]+)</title>");
                     if (!title.Success)
                     {
-                        title = System.Text.RegularExpressions.Regex.Match(manifest, "<id>([^<]+)</id>");
+                        title = Regex.Match(manifest, "<id>([^<]+)</id>");
                     }
                     if (title.Success)
                     {
@@ -219,10 +220,10 @@ public sealed class AppUpdater
     public SetupItem Line(string program, string runningVersion, bool checkAtStart)
     {
         var check = new SetupFix("Check for updates", Id: "check-updates");
-        var checked_ = LastChecked is { } c ? $" Checked at {c:HH:mm}." : "";
-        var s = State switch
+        var checkedAt = LastChecked is { } c ? $" Checked at {c:HH:mm}." : "";
+        return State switch
         {
-            UpdateState.NoFeed => new SetupItem("update", SetupGroup.Settings, SetupStatus.Off, $"{program} {runningVersion}", $"No update feed is set, so it does not look for new versions."),
+            UpdateState.NoFeed => new SetupItem("update", SetupGroup.Settings, SetupStatus.Off, $"{program} {runningVersion}", "No update feed is set, so it does not look for new versions."),
             UpdateState.NotInstalled when PartOf is { } host => new SetupItem("update", SetupGroup.Settings, SetupStatus.Off, $"{program} {runningVersion}", $"Part of {host}, which installs it and keeps it up to date."),
             UpdateState.NotInstalled when !OperatingSystem.IsWindows() => new SetupItem("update", SetupGroup.Settings, SetupStatus.Off, $"{program} {runningVersion} is not installed by its installer",
                 $"This copy runs from {AppContext.BaseDirectory.TrimEnd('/')}, so it does not update itself. The installer from {Feed} installs it "
@@ -233,7 +234,7 @@ public sealed class AppUpdater
             UpdateState.Checking => new SetupItem("update", SetupGroup.Settings, SetupStatus.Work, $"{program} {runningVersion}", $"Looking for a newer version in {Feed}..."),
             UpdateState.Downloading => new SetupItem("update", SetupGroup.Settings, SetupStatus.Work, $"Downloading {program} {NewVersion}",
                 $"{Percent}% of {DownloadBytes / 1_000_000.0:0.0} MB from {Feed}. It is installed when {program} closes."),
-            UpdateState.UpToDate => new SetupItem("update", SetupGroup.Settings, SetupStatus.Ok, $"{program} {runningVersion} is the newest version", $"No newer version in {Feed}." + checked_, check),
+            UpdateState.UpToDate => new SetupItem("update", SetupGroup.Settings, SetupStatus.Ok, $"{program} {runningVersion} is the newest version", $"No newer version in {Feed}." + checkedAt, check),
             UpdateState.Ready => new SetupItem("update", SetupGroup.Settings, SetupStatus.Update, $"{program} {NewVersion} is ready to install",
                 $"Downloaded from {Feed}. It is installed when {program} closes, or now with Restart and update (never while it is busy).",
                 new SetupFix("Restart and update", Id: "update-restart"))
@@ -241,7 +242,6 @@ public sealed class AppUpdater
             UpdateState.Failed => new SetupItem("update", SetupGroup.Settings, SetupStatus.Off, $"{program} {runningVersion}: could not look for updates", $"{Feed}: {Error}", new SetupFix("Try again", Id: "check-updates")),
             _ => new SetupItem("update", SetupGroup.Settings, SetupStatus.Off, $"{program} {runningVersion}", checkAtStart ? $"Looks for a newer version in {Feed} at every start." : "Looking for updates at start is off in Settings.", check),
         };
-        return s;
     }
 
     /// <summary>Where this updater stands, as a plain object. <see cref="Line"/> carries the wording for a window, which needs the version and the setting

@@ -34,23 +34,20 @@ public static partial class MarkupParser
     [GeneratedRegex(@"^\s*([A-Z][A-Z0-9'’.\-]*(?: [A-Z0-9'’.\-]+){0,3}):[ \t]+")]
     private static partial Regex SpeakerLabel();
 
-    [GeneratedRegex(@"^pause(?:\s+(\d+(?:\.\d+)?)\s*(?:s|sec|secs|seconds?)?)?$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^pause(?:\s+(\d+(?:\.\d+)?)\s*(?:s|sec|secs|seconds?)?)?$", RegexOptions.IgnoreCase)]
     private static partial Regex PauseCue();
 
-    [GeneratedRegex(@"^stop$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^stop$", RegexOptions.IgnoreCase)]
     private static partial Regex StopCue();
 
-    [GeneratedRegex(@"^speed\s+(\d+(?:\.\d+)?)\s*%?$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^speed\s+(\d+(?:\.\d+)?)\s*%?$", RegexOptions.IgnoreCase)]
     private static partial Regex SpeedCue();
 
-    [GeneratedRegex(@"^mark\s+(.+)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^mark\s+(.+)$", RegexOptions.IgnoreCase)]
     private static partial Regex MarkCue();
 
     [GeneratedRegex(@"\G\{(#[0-9a-fA-F]{6}|#[0-9a-fA-F]{3}|[a-zA-Z]+)\}")]
     private static partial Regex ColorOpen();
-
-
-    static readonly string[] ColorNames = { "red", "orange", "yellow", "green", "blue", "purple", "pink", "cyan", "gray", "grey", "white", "black" };
 
     /// <summary>
     /// Names usable in a <c>{name}</c> colour span, resolved to six-digit
@@ -96,7 +93,7 @@ public static partial class MarkupParser
 
         // Pass 1: group lines into raw blocks (contiguous runs of the same kind).
         var raws = new List<RawBlock>();
-        var cur = (RawBlock?)null;
+        RawBlock? cur = null;
 
         void Close() { if (cur is not null) raws.Add(cur); cur = null; }
 
@@ -176,7 +173,7 @@ public static partial class MarkupParser
 
         // Pass 2: inline parsing, slides and speakers.
         var inline = new InlineParser(options);
-        var speaker = (string?)null;
+        string? speaker = null;
         int slide = 0;
         int section = -1;
 
@@ -239,7 +236,7 @@ public static partial class MarkupParser
                     inline.Parse(content, from, content.Length, map, TextClass.Spoken, RunStyle.None, null, block.Runs);
                     break;
             }
-            MarkupParser.TrimRuns(block.Runs);
+            TrimRuns(block.Runs);
 
             block.Speaker = speaker;
             block.Slide = slide;
@@ -311,7 +308,7 @@ public static partial class MarkupParser
         var startRun = -1;
         var startOffset = 0;
         var length = 0;
-        var sentenceStart = (into?.Count ?? 0);
+        var sentenceStart = into?.Count ?? 0;
         var word = new StringBuilder();
 
         void End()

@@ -213,7 +213,7 @@ public sealed class ScriptDocument
             return 0;
         }
 
-        word = System.Math.Clamp(word, 0, Words.Count - 1);
+        word = Math.Clamp(word, 0, Words.Count - 1);
 
         int start = word;
         while (start > 0 && !Words[start - 1].EndsSentence)

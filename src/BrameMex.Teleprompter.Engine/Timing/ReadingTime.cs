@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using BrameMex.Teleprompter.Engine.Script;
 
@@ -51,8 +52,8 @@ public static class ReadingTime
     /// with pauses excluded. 0 when there is nothing to measure.</summary>
     public static double WpmFor(int words, double seconds, double pauseSeconds = 0)
     {
-        double rate = seconds - pauseSeconds;
-        return rate > 0 ? words / rate * 60.0 : 0;
+        double speaking = seconds - pauseSeconds;
+        return speaking > 0 ? words / speaking * 60.0 : 0;
     }
 
     /// <summary>H:MM:SS (or M:SS under an hour).</summary>
@@ -60,7 +61,7 @@ public static class ReadingTime
     {
         if (double.IsNaN(seconds) || double.IsInfinity(seconds)) return "--:--";
         TimeSpan t = TimeSpan.FromSeconds(Math.Max(0, Math.Round(seconds)));
-        return t.TotalHours >= 1 ? t.ToString(@"h\:mm\:ss", System.Globalization.CultureInfo.InvariantCulture)
+        return t.TotalHours >= 1 ? t.ToString(@"h\:mm\:ss", CultureInfo.InvariantCulture)
                                  : $"{(int)t.TotalMinutes}:{t.Seconds:00}";
     }
 
@@ -68,13 +69,13 @@ public static class ReadingTime
     public static double? ParseClock(string text)
     {
         text = text.Trim();
-        if (double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double s))
+        if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double s))
             return s;
         string[] parts = text.Split(':');
         if (parts.Length is >= 2 and <= 3 && parts.All(p => int.TryParse(p, out _)))
         {
             double total = 0;
-            foreach (string p in parts) total = total * 60 + int.Parse(p, System.Globalization.CultureInfo.InvariantCulture);
+            foreach (string p in parts) total = total * 60 + int.Parse(p, CultureInfo.InvariantCulture);
             return total;
         }
         Match m = Regex.Match(text, @"^(?:(\d+)\s*h)?\s*(?:(\d+)\s*m)?\s*(?:(\d+)\s*s)?$", RegexOptions.IgnoreCase);

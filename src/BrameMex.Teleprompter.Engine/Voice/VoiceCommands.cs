@@ -15,9 +15,9 @@ public sealed class VoiceCommands
     /// <summary>Phrase to action, e.g. "scratch that" to "Scratch".</summary>
     public VoiceCommands(IEnumerable<KeyValuePair<string, string>> phrases)
     {
-        _phrases = phrases.Select(p => (Words(p.Key), p.Key, p.Value))
-            .Where(p => p.Item1.Length > 0)
-            .OrderByDescending(p => p.Item1.Length)
+        _phrases = phrases.Select(p => (Words: Words(p.Key), Phrase: p.Key, Action: p.Value))
+            .Where(p => p.Words.Length > 0)
+            .OrderByDescending(p => p.Words.Length)
             .ToList();
     }
 
@@ -29,7 +29,7 @@ public sealed class VoiceCommands
 
     /// <summary>The commands in the heard words, and the other words, which the script should follow. When the phrase may still go
     /// on (<paramref name="complete"/> false), a command that ends at the last heard word is held back, and so are its words.</summary>
-    public (List<HeardCommand>, string[]) Find(string[] heard, bool complete)
+    public (List<HeardCommand> Commands, string[] Others) Find(string[] heard, bool complete)
     {
         var found = new List<HeardCommand>();
         var rest = new List<string>();

@@ -402,12 +402,12 @@ public sealed class VoiceFollower : IDisposable
 
                 if (checker is not null && checker.Accept(buffer, buffer.Length))
                 {
-                    CheckFinal(Shift(checker.ResultDetail().Item2));
+                    CheckFinal(Shift(checker.ResultDetail().Words));
                 }
 
                 if (session.Accept(buffer, buffer.Length))
                 {
-                    var (raw, words) = session.ResultDetail();
+                    var (_, words) = session.ResultDetail();
                     var heard = Shift(words);
 
                     _lastPartial = "";
@@ -524,7 +524,7 @@ public sealed class VoiceFollower : IDisposable
             return heard;
         }
         var (all, moves) = _options.Commands.Find(heard, complete);
-        _pending = _options.Commands.Find(heard, true).Item1.Count > all.Count;
+        _pending = _options.Commands.Find(heard, true).Commands.Count > all.Count;
 
         var fire = all.Where(c => !InScript(c)).ToList();
 
@@ -542,7 +542,7 @@ public sealed class VoiceFollower : IDisposable
 
         var last = fire[^1];
 
-        return _options.Commands.Find(heard[(last.Index + last.Length)..], complete).Item2;
+        return _options.Commands.Find(heard[(last.Index + last.Length)..], complete).Others;
     }
 
     bool InScript(HeardCommand command)
@@ -609,7 +609,7 @@ public sealed class VoiceFollower : IDisposable
 
         if (_options.Commands is { } commands)
         {
-            foreach (var c in commands.Find(heard.Select(h => h.norm).ToArray(), true).Item1)
+            foreach (var c in commands.Find(heard.Select(h => h.norm).ToArray(), true).Commands)
             {
                 for (var i = c.Index; i < c.Index + c.Length && i < keep.Length; i++)
                 {

@@ -123,7 +123,7 @@ public static class VoiceInstaller
         Directory.CreateDirectory(unpacking);
 
         var guard = Path.GetFullPath(unpacking) + Path.DirectorySeparatorChar;
-        using (var archive = System.IO.Compression.ZipFile.OpenRead(zip))
+        using (var archive = ZipFile.OpenRead(zip))
             foreach (var entry in archive.Entries)
             {
                 var destination = Path.GetFullPath(Path.Combine(unpacking, entry.FullName));

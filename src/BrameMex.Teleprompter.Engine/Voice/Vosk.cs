@@ -103,12 +103,12 @@ public sealed class VoskModel : IDisposable
     {
         if (!OperatingSystem.IsWindows() || folder.All(c => c < 128)) return folder;
 
-        var buffer = new System.Text.StringBuilder(1024);
+        var buffer = new StringBuilder(1024);
         return GetShortPathName(folder, buffer, buffer.Capacity) > 0 ? buffer.ToString() : folder;
     }
 
-    [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "GetShortPathNameW", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
-    private static extern int GetShortPathName(string longPath, System.Text.StringBuilder shortPath, int size);
+    [DllImport("kernel32.dll", EntryPoint = "GetShortPathNameW", CharSet = CharSet.Unicode)]
+    private static extern int GetShortPathName(string longPath, StringBuilder shortPath, int size);
 
     public void Dispose()
     {
