@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -47,7 +48,7 @@ public static class FeedbackJson
             SystemInfo = j["system"]?.Deserialize<FeedbackSystem>(),
             Log = (string?)j["log"],
             License = j["license"]?.AsObject().DeepClone().AsObject(),
-            WrittenAt = DateTimeOffset.Parse((string)j["writtenAt"]!, System.Globalization.CultureInfo.InvariantCulture),
+            WrittenAt = DateTimeOffset.Parse((string)j["writtenAt"]!, CultureInfo.InvariantCulture),
             Tries = (int?)j["tries"] ?? 1,
             Attachments = j["attachments"]!.AsArray().Select(a =>
                 FeedbackAttachment.FromBytes((string)a!["name"]!, Convert.FromBase64String((string)a["bytes"]!))).ToList(),

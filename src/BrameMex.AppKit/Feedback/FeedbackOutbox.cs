@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -80,7 +81,7 @@ public sealed class FeedbackOutbox
             if (Read(id) is not { } e) continue;
             var report = e["report"]!;
             var item = new OutboxItem(id, (string)report["title"]!, (string)report["kind"]!, (string)report["program"]!["name"]!,
-                DateTimeOffset.Parse((string)e["savedAt"]!, System.Globalization.CultureInfo.InvariantCulture), File.Exists(LockOf(id)),
+                DateTimeOffset.Parse((string)e["savedAt"]!, CultureInfo.InvariantCulture), File.Exists(LockOf(id)),
                 (int)e["attempts"]!, (bool)e["held"]!, (string?)e["lastError"], (string)e["server"]!);
             if (server is null || FeedbackPaths.SameServer(item.Server, server)) items.Add(item);
         }

@@ -30,7 +30,7 @@ public static class CsvImporter
     // of these is left out when the header is used.
     private enum Role { None, Speaker, Text, Note, Direction }
 
-    private static readonly Dictionary<string, Role> Names = new(System.StringComparer.OrdinalIgnoreCase)
+    private static readonly Dictionary<string, Role> Names = new(StringComparer.OrdinalIgnoreCase)
     {
         ["speaker"] = Role.Speaker, ["character"] = Role.Speaker, ["name"] = Role.Speaker,
         ["who"] = Role.Speaker, ["role"] = Role.Speaker, ["actor"] = Role.Speaker,
@@ -82,7 +82,7 @@ public static class CsvImporter
         }
 
         string note = Of(Role.Note);
-        if (note.StartsWith("{{", System.StringComparison.Ordinal) && note.EndsWith("}}", System.StringComparison.Ordinal))
+        if (note.StartsWith("{{", StringComparison.Ordinal) && note.EndsWith("}}", StringComparison.Ordinal))
         {
             note = note[2..^2];
         }
@@ -120,7 +120,7 @@ public static class CsvImporter
     public static ImportResult Import(string path, ImportOptions options)
     {
         string text = ScriptImporter.DecodeText(ImportHelpers.ReadAllBytesShared(path)).TrimStart('\uFEFF');
-        char sep = Path.GetExtension(path).Equals(".tsv", System.StringComparison.OrdinalIgnoreCase)
+        char sep = Path.GetExtension(path).Equals(".tsv", StringComparison.OrdinalIgnoreCase)
             ? '\t'
             : GuessSeparator(text);
 

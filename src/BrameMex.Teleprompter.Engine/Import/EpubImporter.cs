@@ -62,7 +62,7 @@ public static class EpubImporter
             if ((string?)itemRef.Attribute("linear") == "no") continue;   // endnotes, page lists
             var id = (string?)itemRef.Attribute("idref");
             if (id is null || !manifest.TryGetValue(id, out var spine)) continue;
-            if (spine.Type.Contains("html", StringComparison.OrdinalIgnoreCase) == false) continue;
+            if (!spine.Type.Contains("html", StringComparison.OrdinalIgnoreCase)) continue;
             var entry = ImportHelpers.Entry(pkg, spine.Href);
             if (entry is null) continue;
             using var s = entry.Open();

@@ -1,5 +1,7 @@
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
+using BrameMex.Teleprompter.Engine.Script;
 
 namespace BrameMex.Teleprompter.Engine.Import;
 
@@ -115,10 +117,10 @@ public static partial class FountainImporter
         while (i < lines.Length && lines[i].Trim().Length > 0)
         {
             var raw = lines[i];
-            var km = raw.StartsWith("   ", StringComparison.Ordinal) && pairs.Count > 0
+            var keyMatch = raw.StartsWith("   ", StringComparison.Ordinal) && pairs.Count > 0
                 ? null : TitleKey().Match(raw.Trim());
-            if (km is not null && km.Success)
-                pairs.Add((km.Groups[1].Value.Trim(), new(km.Groups[2].Value.Trim())));
+            if (keyMatch is not null && keyMatch.Success)
+                pairs.Add((keyMatch.Groups[1].Value.Trim(), new(keyMatch.Groups[2].Value.Trim())));
             else if (pairs.Count > 0)
                 pairs[^1].Value.Append(pairs[^1].Value.Length > 0 ? " " : "")
                     .Append(raw.Trim());
@@ -245,7 +247,7 @@ public static partial class FountainImporter
         var character = cueMatch.Groups[1].Value.Trim();
         w.BeginParagraph();
         w.Text(ImportHelpers.SpeakerLabel(character.Length > 0 ? character : cue));
-        foreach (System.Text.RegularExpressions.Match p in Regex.Matches(cueMatch.Groups[2].Value, @"\(([^)]*)\)"))
+        foreach (Match p in Regex.Matches(cueMatch.Groups[2].Value, @"\(([^)]*)\)"))
             w.Direction(p.Groups[1].Value);
         Extras(w, lines[i], extras);
         i++;
@@ -278,11 +280,11 @@ public static partial class FountainImporter
         foreach (Match m in Placeholder().Matches(raw))
         {
             var before = raw[at..m.Index];
-            if (extras[int.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)].IsNote) before = before.TrimEnd();
+            if (extras[int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)].IsNote) before = before.TrimEnd();
             if (before.Length > 0)
                 foreach (var (t, style) in Emphasis(before))
                     w.Text(t, new InlineStyle(style));
-            WriteExtra(w, extras[int.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)]);
+            WriteExtra(w, extras[int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)]);
             at = m.Index + m.Length;
         }
         if (at < raw.Length)
@@ -297,7 +299,7 @@ public static partial class FountainImporter
         foreach (Match m in Placeholder().Matches(raw))
         {
             if (m.Index > at) w.Direction(Plain(raw[at..m.Index]));
-            WriteExtra(w, extras[int.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)]);
+            WriteExtra(w, extras[int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)]);
             at = m.Index + m.Length;
         }
         if (at < raw.Length) w.Direction(Plain(raw[at..]));
@@ -307,7 +309,7 @@ public static partial class FountainImporter
     private static void Extras(MarkupWriter w, string raw, List<Extra> extras)
     {
         foreach (Match m in Placeholder().Matches(raw))
-            WriteExtra(w, extras[int.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)]);
+            WriteExtra(w, extras[int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)]);
     }
 
     private static void WriteExtra(MarkupWriter w, Extra e)
@@ -328,11 +330,11 @@ public static partial class FountainImporter
     private static string Plain(string s) =>
         ImportHelpers.Collapse(string.Concat(Emphasis(s).Select(x => x.Text)));
 
-    private static List<(string Text, Script.RunStyle Style)> Emphasis(string s)
+    private static List<(string Text, RunStyle Style)> Emphasis(string s)
     {
-        var result = new List<(string, Script.RunStyle)>();
+        var result = new List<(string, RunStyle)>();
         var sb = new StringBuilder();
-        var style = Script.RunStyle.None;
+        var style = RunStyle.None;
         void Flush()
         {
             if (sb.Length > 0) result.Add((sb.ToString(), style));
@@ -354,10 +356,10 @@ public static partial class FountainImporter
                     : string.CompareOrdinal(s, i, "**", 0, 2) == 0 ? "**" : "*";
                 var bit = run switch
                 {
-                    "***" => Script.RunStyle.Bold | Script.RunStyle.Italic,
-                    "**" => Script.RunStyle.Bold,
-                    "*" => Script.RunStyle.Italic,
-                    _ => Script.RunStyle.Underline,
+                    "***" => RunStyle.Bold | RunStyle.Italic,
+                    "**" => RunStyle.Bold,
+                    "*" => RunStyle.Italic,
+                    _ => RunStyle.Underline,
                 };
                 if ((style & bit) == bit)
                 {

@@ -1,3 +1,5 @@
+using System.Text;
+
 namespace BrameMex.Teleprompter.Engine.Import;
 
 /// <summary>
@@ -47,7 +49,7 @@ internal sealed class ParagraphBuffer
 
     public string PlainText()
     {
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         foreach (Piece p in Pieces)
         {
             if (p.Kind == PieceKind.Text) sb.Append(p.Text);
@@ -87,7 +89,7 @@ internal sealed class ParagraphBuffer
             else w.BeginParagraph();
             // Consecutive hidden pieces are gathered and sent as one comment; anything between
             // them flushes it, so comments keep their place among text and slide breaks.
-            var pending = new System.Text.StringBuilder();
+            var pending = new StringBuilder();
             for (int i = first; i <= last; i++)
             {
                 Piece piece = Pieces[i];

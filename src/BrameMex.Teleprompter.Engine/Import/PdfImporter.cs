@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using BrameMex.Teleprompter.Engine.Script;
@@ -134,7 +135,7 @@ public static partial class PdfImporter
             Write(pages, writer, options);
             string body = string.Concat(pages.SelectMany(p => p).Select(l => l.Text));
 
-            int missingText = body.Count(c => char.GetUnicodeCategory(c) == System.Globalization.UnicodeCategory.PrivateUse
+            int missingText = body.Count(c => char.GetUnicodeCategory(c) == UnicodeCategory.PrivateUse
                                               || c < ' ' || c == 0xFFFD);
             if (body.Length > 0 && missingText * 10 > body.Length)
             {
