@@ -32,6 +32,7 @@ public class ImportTests
     }
 
     private const string W = "xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"";
+    private const string V = "xmlns:v=\"urn:schemas-microsoft-com:vml\"";
     private const string Rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
 
     [Fact]
@@ -50,6 +51,7 @@ public class ImportTests
                 <w:p><w:commentRangeStart w:id="0"/><w:r><w:t xml:space="preserve">Hello </w:t></w:r><w:r><w:rPr><w:b/></w:rPr><w:t>everyone</w:t></w:r><w:r><w:rPr><w:color w:val="FF0000"/></w:rPr><w:t xml:space="preserve"> here</w:t></w:r></w:p>
                 <w:p><w:pPr><w:numPr><w:ilvl w:val="0"/><w:numId w:val="1"/></w:numPr></w:pPr><w:r><w:t>First point</w:t></w:r></w:p>
                 <w:p><w:pPr><w:numPr><w:ilvl w:val="0"/><w:numId w:val="1"/></w:numPr></w:pPr><w:r><w:t>Second point</w:t></w:r></w:p>
+                <w:p><w:r><w:pict><v:shape {V}><v:textbox><w:txbxContent><w:p><w:r><w:t>Outer box</w:t></w:r><w:r><w:pict><v:shape {V}><v:textbox><w:txbxContent><w:p><w:r><w:t>Inner box</w:t></w:r></w:p></w:txbxContent></v:textbox></v:shape></w:pict></w:r></w:p></w:txbxContent></v:textbox></v:shape></w:pict></w:r></w:p>
                 <w:p><w:pPr><w:sectPr/></w:pPr><w:r><w:br w:type="page"/></w:r><w:r><w:t>Next slide</w:t></w:r></w:p>
                 <w:p><w:r><w:t>Same slide</w:t></w:r></w:p><w:sectPr><w:type w:val="continuous"/></w:sectPr>
                 </w:body></w:document>
@@ -67,6 +69,10 @@ public class ImportTests
 
             2. Second point
 
+            Outer box
+
+            Inner box
+
             ---
 
             Next slide
@@ -80,6 +86,8 @@ public class ImportTests
     }
 
     private const string OdfNs = """xmlns:office="urn:oasis:names:tc:opendocument:xmlns:office:1.0" xmlns:text="urn:oasis:names:tc:opendocument:xmlns:text:1.0" xmlns:style="urn:oasis:names:tc:opendocument:xmlns:style:1.0" xmlns:fo="urn:oasis:names:tc:opendocument:xmlns:xsl-fo-compatible:1.0" xmlns:draw="urn:oasis:names:tc:opendocument:xmlns:drawing:1.0" xmlns:presentation="urn:oasis:names:tc:opendocument:xmlns:presentation:1.0" xmlns:dc="http://purl.org/dc/elements/1.1/" """;
+
+    private const string T = "xmlns:table=\"urn:oasis:names:tc:opendocument:xmlns:table:1.0\"";
 
     [Fact]
     public void OpenDocumentTextGivesHeadingsListsSpansNotesAndPageBreaks()
@@ -99,6 +107,7 @@ public class ImportTests
                 <text:list text:style-name="L1"><text:list-item><text:p>One</text:p></text:list-item><text:list-item><text:p>Two</text:p></text:list-item></text:list>
                 <text:p text:style-name="P1">After<text:line-break/>the break</text:p>
                 <text:p><draw:frame><draw:image/></draw:frame></text:p>
+                <table:table {T}><table:table-row><table:table-cell><text:p>Cell</text:p><table:table><table:table-row><table:table-cell><text:p>Inner cell</text:p></table:table-cell></table:table-row></table:table></table:table-cell></table:table-row></table:table>
                 </office:text></office:body></office:document-content>
                 """));
 
@@ -119,8 +128,12 @@ public class ImportTests
             After
             the break
 
+            Cell
+
+            Inner cell
+
             """, result.Markup);
-        Assert.Equal(["1 picture was left out."], result.Warnings);
+        Assert.Equal(["Tables were read row by row, one cell after another.", "1 picture was left out."], result.Warnings);
     }
 
     [Fact]
@@ -183,11 +196,11 @@ public class ImportTests
         Assert.Equal(["ANNA", "BOB"], doc.Blocks.Select(b => b.Speaker).Distinct());
         Assert.Equal("good evening hi", string.Join(' ', doc.Words.Select(w => w.Norm)));
 
-        var rtf = RtfImporter.Import(Write("memo.rtf", @"{\rtf1\ansi\ansicpg1252{\colortbl;\red255\green0\blue0;}{\info{\title Memo}}Caf\'e9 is {\b open}, {\cf1 red} now.\par Next\page Last\par\sect\sectd\sbknone Runs on\par}"), Options);
+        var rtf = RtfImporter.Import(Write("memo.rtf", @"{\rtf1\ansi\ansicpg1252{\colortbl;\red255\green0\blue0;}{\info{\title Memo}}Caf\'e9 is {\b open}, {\cf1 red} now.\par Next\page Last\par\sect\sectd\sbknone Runs on\par}" + "\0"), Options);
         Assert.Equal("Memo", rtf.Title);
         Assert.Contains("Café is **open**, {#FF0000}red{/} now.", rtf.Markup);
         Assert.Contains("---", rtf.Markup);
-        Assert.Contains("Last\n\nRuns on", rtf.Markup);
+        Assert.EndsWith("Last\n\nRuns on\n", rtf.Markup);
     }
 
     [Fact]

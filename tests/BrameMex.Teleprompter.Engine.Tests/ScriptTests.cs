@@ -53,6 +53,10 @@ public class ScriptTests
         // an escaped comment opener is text, and the lines after it keep their own blocks
         var escaped = MarkupParser.Parse("Type \\<!-- to open one.\n\n# Next\n");
         Assert.Equal(["Next"], escaped.Sections.Select(s => s.Title));
+        // a comment a heading opens stays unspoken to its end, and the line after it is read
+        var noted = MarkupParser.Parse("# Title <!-- a note\nthat goes on -->\nSpoken words.\n");
+        Assert.Equal(["Title"], noted.Sections.Select(s => s.Title));
+        Assert.Equal("spoken words", string.Join(' ', noted.Words.Select(w => w.Norm)));
         // and escaped marks at the edges of an emphasis stay inside it
         var quoted = Assert.Single(MarkupParser.Parse(@"*\*quoted\**").Blocks[0].Runs);
         Assert.Equal(("*quoted*", RunStyle.Italic), (quoted.Text, quoted.Style));

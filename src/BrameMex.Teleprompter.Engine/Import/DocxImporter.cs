@@ -573,7 +573,10 @@ public static class DocxImporter
         /// when there is no box.</summary>
         private void Vml(XElement pict, List<XElement> boxes)
         {
-            var texts = pict.Descendants(_ns + "txbxContent").ToList();
+            var texts = pict.Descendants(_ns + "txbxContent")
+                .Where(t => !t.Ancestors().TakeWhile(a => a != pict)
+                    .Any(a => a.Name == _ns + "txbxContent"))
+                .ToList();
             if (texts.Count > 0) { boxes.AddRange(texts); return; }
             var images = pict.Descendants().Count(d => d.Name.LocalName == "imagedata");
             if (images > 0) _pictures++;

@@ -120,7 +120,7 @@ public static class RtfImporter
 			_s.Uc = 1;
 			_s.Outline = -1;
 
-			int i = _start, n = _data.Length;
+			int i = _start + 1, n = _data.Length;   // past the document's own brace, so its closing one ends the run below
 			while (i < n)
 			{
 				byte b = _data[i];

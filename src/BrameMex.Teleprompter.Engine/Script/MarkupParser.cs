@@ -110,6 +110,7 @@ public static partial class MarkupParser
             {
                 cur ??= new RawBlock { Kind = BlockKind.Paragraph };
                 cur.Segments.Add((lineStart, lineLenRaw));
+                if (cur.Kind == BlockKind.Heading && !InComment(comments, lineStart + lineLenRaw)) Close();
                 continue;
             }
 
@@ -134,7 +135,9 @@ public static partial class MarkupParser
                 Close();
                 var b = new RawBlock { Kind = BlockKind.Heading, Level = heading.Groups[1].Length };
                 b.Segments.Add((lineStart + heading.Length, lineLenRaw - heading.Length));
-                raws.Add(b);
+                // A comment the heading opens keeps its later lines in the heading, which ends with the comment.
+                if (InComment(comments, lineStart + lineLenRaw)) cur = b;
+                else raws.Add(b);
                 continue;
             }
 
