@@ -217,6 +217,9 @@ public class ImportTests
         Assert.Equal("notes", result.Title);
         Assert.Equal(2, MarkupParser.Parse(result.Markup).SlideCount);
         Assert.Contains("The quick brown fox jumps.", result.Markup);
+        // pages that can't be read are said to be so, not taken for a scan
+        File.WriteAllBytes(pdf, Encoding.Latin1.GetBytes(Encoding.Latin1.GetString(File.ReadAllBytes(pdf)).Replace("/FlateDecode", "/FlateDecodX")));
+        Assert.Equal(["Pages 1 and 2 could not be read."], PdfImporter.Import(pdf, Options).Warnings);
 
         // a page that holds nothing but its number leaves nothing to read
         builder = new PdfDocumentBuilder();
@@ -224,6 +227,17 @@ public class ImportTests
         builder.AddPage(UglyToad.PdfPig.Content.PageSize.A4).AddText("1", 12, new(300, 40), font);
         File.WriteAllBytes(pdf, builder.Build());
         Assert.Equal("\n", PdfImporter.Import(pdf, Options).Markup);
+
+        // a word broken over a line end is joined back whole, though its style changes inside it
+        builder = new PdfDocumentBuilder();
+        font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        var bold = builder.AddStandard14Font(Standard14Font.HelveticaBold);
+        var page = builder.AddPage(UglyToad.PdfPig.Content.PageSize.A4);
+        page.AddText("The whole of the infor-", 12, new(72, 700), font);
+        var letters = page.AddText("mation", 12, new(72, 686), font);
+        page.AddText("al part ends here.", 12, new(letters[^1].GlyphRectangle.Right, 686), bold);
+        File.WriteAllBytes(pdf, builder.Build());
+        Assert.Equal("The whole of the information**al part ends here.**\n", PdfImporter.Import(pdf, Options).Markup);
 
         var doc = Write("old.doc", "not really a doc");
         var refusal = Assert.Throws<NotSupportedException>(() => LegacyWordImporter.Import(doc, Options));

@@ -121,11 +121,16 @@ public static partial class PdfImporter
 
             string title = PdfTitle(doc) ?? ScriptImporter.TitleOf(path);
 
+            if (unreadable.Count > 0)
+                notes.Add((unreadable.Count == 1 ? "Page " : "Pages ") + ImportHelpers.JoinNumbers(unreadable) + " could not be read.");
+
             if (pages.All(p => p.Count == 0))
             {
-                notes.Add(doc.NumberOfPages == 0
-                    ? "The PDF has no pages."
-                    : "This PDF has no text, only pictures of its pages (a scan). Run text recognition (OCR) on it in a PDF program first, then open the result.");
+                // pages that could not be read are no sign of a scan
+                if (doc.NumberOfPages == 0 || unreadable.Count < doc.NumberOfPages)
+                    notes.Add(doc.NumberOfPages == 0
+                        ? "The PDF has no pages."
+                        : "This PDF has no text, only pictures of its pages (a scan). Run text recognition (OCR) on it in a PDF program first, then open the result.");
                 return new ImportResult("", title, "PDF", notes);
             }
 
@@ -143,8 +148,6 @@ public static partial class PdfImporter
                           "Text recognition (OCR) on the PDF gives better text.");
             }
 
-            if (unreadable.Count > 0)
-                notes.Add((unreadable.Count == 1 ? "Page " : "Pages ") + ImportHelpers.JoinNumbers(unreadable) + " could not be read.");
             ImportHelpers.WarnCount(notes, pictures, "picture", "pictures", "left out");
             if (rotated > 0)
                 notes.Add("Text that runs up, down or upside down on the page was left out.");
@@ -420,6 +423,7 @@ public static partial class PdfImporter
                     Style = last.Style,
                     Joined = last.Joined
                 };
+                para.LineStarts.Remove(para.Words.Count);   // the line now starts inside the joined word
                 continue;
             }
             para.Words.Add(word);
