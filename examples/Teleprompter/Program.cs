@@ -74,7 +74,7 @@ async Task Follow()
 {
     var doc = MarkupParser.Parse(Import(args[1]).Markup);
     var commands = Option("--commands") is { Length: > 0 } list
-        ? new VoiceCommands(list.Split(';').Select(p => p.Split('=')).Select(p => new KeyValuePair<string, string>(p[0], p[1])))
+        ? new VoiceCommands(list.Split(';').Select(p => p.Split('=')).Select(p => new KeyValuePair<string, string>(p[0], p.ElementAtOrDefault(1) ?? "")))
         : null;
     var options = new VoiceOptions { RestrictToScript = args.Contains("--grammar"), CheckTake = args.Contains("--check"), Commands = commands };
     using var follower = new VoiceFollower();
