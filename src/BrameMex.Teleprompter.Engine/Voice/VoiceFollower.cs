@@ -208,7 +208,17 @@ public sealed class VoiceFollower : IDisposable
             }
         };
 
-        StartWorker(newTake);
+        try
+        {
+            StartWorker(newTake);
+        }
+        catch
+        {
+            // Without the engine the microphone just opened isn't ours to keep.
+            mic.Dispose();
+            throw;
+        }
+
         mic.Start();
         _mic = mic;
 
