@@ -62,6 +62,18 @@ public sealed class FeedbackTests : IAsyncLifetime
         Assert.True(client.IsRegistered);
         Assert.Equal(FeedbackLimits.Contract, client.CachedLimits);
         Assert.Equal("BMX-1001", new FeedbackSentLog().For(client.ServerKey).Single().Ticket);
+
+        // another program that is rewriting the sent log keeps it until it is done, and both records stay
+        var sentLog = new FeedbackSentLog();
+        var whole = File.ReadAllText(sentLog.File);
+        var other = new FileStream(sentLog.File + ".lock", FileMode.OpenOrCreate, FileAccess.Read, FileShare.None);
+        File.WriteAllText(sentLog.File, whole[..(whole.Length / 2)]);
+        var adding = Task.Run(() => sentLog.Add(client.ServerKey, result.Sent with { Ticket = "BMX-0999" }));
+        await Task.Delay(300);
+        File.WriteAllText(sentLog.File, whole);
+        other.Dispose();
+        await adding;
+        Assert.Equal(["BMX-0999", "BMX-1001"], sentLog.For(client.ServerKey).Select(s => s.Ticket));
         Assert.DoesNotContain((string)JsonNode.Parse(File.ReadAllText(FeedbackPaths.ClientFile))![client.ServerKey]!["key"]!,
             FeedbackJson.Preview(report));
 

@@ -158,18 +158,34 @@ public sealed class FeedbackSentLog
     public List<FeedbackSent> For(string server)
     {
         lock (Gate)
+        {
+            using var others = Exclusive();
             return Load().Where(e => FeedbackPaths.SameServer((string?)e!["server"], server))
                 .Select(e => e!["sent"].Deserialize<FeedbackSent>()!).Reverse().ToList();
+        }
     }
 
     public void Add(string server, FeedbackSent sent)
     {
         lock (Gate)
         {
+            using var others = Exclusive();
             var all = Load();
             all.Add(new JsonObject { ["server"] = server, ["sent"] = JsonSerializer.SerializeToNode(sent) });
-            Directory.CreateDirectory(Path.GetDirectoryName(File)!);
             System.IO.File.WriteAllText(File, all.ToJsonString());
+        }
+    }
+
+    /// <summary>Every BrameMex program on this computer keeps this log: the lock file beside it lets one of them at a time read
+    /// or write it, so none reads it half written. The lock goes with the stream.</summary>
+    private FileStream Exclusive()
+    {
+        var path = File + ".lock";
+        Directory.CreateDirectory(Path.GetDirectoryName(File)!);
+        while (true)
+        {
+            try { return new FileStream(path, FileMode.OpenOrCreate, FileAccess.Read, FileShare.None); }
+            catch (IOException) when (System.IO.File.Exists(path)) { Thread.Sleep(20); }   // another program has it
         }
     }
 
