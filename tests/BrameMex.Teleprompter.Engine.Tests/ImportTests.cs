@@ -107,6 +107,7 @@ public class ImportTests
                 <text:list text:style-name="L1"><text:list-item><text:p>One</text:p></text:list-item><text:list-item><text:p>Two</text:p></text:list-item></text:list>
                 <text:p text:style-name="P1">After<text:line-break/>the break</text:p>
                 <text:p><draw:frame><draw:image/></draw:frame></text:p>
+                <text:p><draw:frame><draw:text-box><text:p>Outer box<draw:frame><draw:text-box><text:p>Inner box</text:p></draw:text-box></draw:frame></text:p></draw:text-box></draw:frame></text:p>
                 <table:table {T}><table:table-row><table:table-cell><text:p>Cell</text:p><table:table><table:table-row><table:table-cell><text:p>Inner cell</text:p></table:table-cell></table:table-row></table:table></table:table-cell></table:table-row></table:table>
                 </office:text></office:body></office:document-content>
                 """));
@@ -127,6 +128,10 @@ public class ImportTests
 
             After
             the break
+
+            Outer box
+
+            Inner box
 
             Cell
 

@@ -201,7 +201,9 @@ namespace BrameMex.Teleprompter.Engine.Import
                 }
                 else if (e.Name.Namespace == Draw)
                 {
-                    var texts = e.DescendantsAndSelf(Draw + "text-box").ToList();
+                    var texts = e.DescendantsAndSelf(Draw + "text-box")
+                        .Where(b => !b.Ancestors().TakeWhile(a => a != e).Any(a => a.Name == Draw + "text-box"))
+                        .ToList();
                     if (texts.Count > 0) boxes.AddRange(texts);
                     else CountMedia(e);
                 }
