@@ -240,7 +240,7 @@ public class ImportTests
         var page = builder.AddPage(UglyToad.PdfPig.Content.PageSize.A4);
         page.AddText("The whole of the infor-", 12, new(72, 700), font);
         var letters = page.AddText("mation", 12, new(72, 686), font);
-        page.AddText("al part ends here.", 12, new(letters[^1].GlyphRectangle.Right, 686), bold);
+        page.AddText("al part ends here.", 12, new(letters[^1].BoundingBox.Right, 686), bold);
         File.WriteAllBytes(pdf, builder.Build());
         Assert.Equal("The whole of the information**al part ends here.**\n", PdfImporter.Import(pdf, Options).Markup);
 
