@@ -131,7 +131,7 @@ namespace BrameMex.Teleprompter.Engine.Import
                 else if (e.Name == Table + "table")
                 {
                     _tables = true;
-                    // a table inside a cell is read with that cell
+                    // A table inside a cell is read with that cell.
                     foreach (var cell in e.Descendants(Table + "table-cell").Where(c => c.Ancestors(Table + "table").First() == e))
                         Blocks(cell.Elements());
                 }

@@ -126,7 +126,7 @@ public static partial class PdfImporter
 
             if (pages.All(p => p.Count == 0))
             {
-                // pages that could not be read are no sign of a scan
+                // Pages that could not be read are no sign of a scan.
                 if (doc.NumberOfPages == 0 || unreadable.Count < doc.NumberOfPages)
                     notes.Add(doc.NumberOfPages == 0
                         ? "The PDF has no pages."
